@@ -36,7 +36,7 @@ namespace VIEW
             LogPict.Height = LogWindow.Height;
             LogWindow.Controls.Add(LogPict);                            // добавляю пикбокс
             // The window opens black until the first tick shows an image.
-            SI("tmp\\black.bmp");
+            SI("tmp/black.bmp");
 
         }
         // загрузка изображения
@@ -48,6 +48,7 @@ namespace VIEW
             LogPict.SizeMode = PictureBoxSizeMode.StretchImage;         // картинка изменяется по размеру форма
             LogPict.Image = ImageII;                                    // вывожу картинку на пикбокс
             LogWindow.Refresh();                                        // обновить
+            Application.DoEvents();                                     // дать окну отрисоваться
         }
         // конец создания окна
         double timeshow = 0, timewait = 0;
@@ -109,19 +110,21 @@ namespace VIEW
                 
 
                 timerName.Interval = 100;                                    // 100 мс
-                timerName.Tick += timerName_Tick;
                 timerName.Start();
             }
             if (flag) return;
-            // The order is written to tmp\<name>.txt, and an existing file with that name is
+            // The order is written to tmp/<name>.txt, and an existing file with that name is
             // overwritten.
             string outputFile = Convert.ToString(tBname.Text);          //создаю уникальное название для файла с позиция - файлами картинкок
-            sw = new StreamWriter("tmp\\" + outputFile + ".txt");       // открываем файл на запись
+            sw = new StreamWriter("tmp/" + outputFile + ".txt");       // открываем файл на запись
             constvert = 0;                                              // константный счетчик обнуляем
             // The seed is only the current millisecond, 0 to 999, so at most 1000 different orders
             // are possible.
             Random random = new Random(DateTime.Now.Millisecond);
-            names = names.OrderBy(x => random.Next()).ToArray();                    // рандомизируем файлы!
+            if (checkBox1.Checked)                                      // "random*" отмечен
+                names = names.OrderBy(x => random.Next()).ToArray();                // рандомизируем файлы!
+            else
+                names = oFileD.FileNames;                               // порядок, как в списке
 
         }
 
@@ -142,7 +145,7 @@ namespace VIEW
                 Thread.Sleep(Convert.ToInt32(timeshow*1000));       // вывели в течении этого времени
                 // The black frame between images comes from this file, relative to the working
                 // directory, just like the one loaded in CreateLog.
-                SI("tmp\\black.bmp");                               // вывели черную картинку
+                SI("tmp/black.bmp");                               // вывели черную картинку
                 LogWindow.Refresh();                                // обновили окно
                 Thread.Sleep(Convert.ToInt32(timewait*1000));       // подождали некоторое время
             }
