@@ -256,7 +256,8 @@ public class Anim
                 if (count == width) { break; }
             }
 
-            i += (wn * planes);
+            // Each picture line holds wn bytes for every plane, so the next line starts here.
+            i = (line + 1) * wn * planes;
         }
     }
     /// <summary>
@@ -483,10 +484,10 @@ public class Anim
                                 byte[] anhd = new byte[40];
                                 st.Read(anhd, 0, anhd.Length);
                                 int fu1 = (anhd[0]);
-                                // Reads bytes 15-18 as a big-endian value and divides it by 60 to
-                                // get the frame rate.
-                                int play_speed = nbrsize = swp(anhd[18], anhd[17], anhd[16], anhd[15]);
-                                bmhd_fps = play_speed / 60;
+                                // Bytes 14-17 hold reltime, big-endian in 1/60 s, so the frame
+                                // rate is 60 / reltime.
+                                int play_speed = swp(anhd[17], anhd[16], anhd[15], anhd[14]);
+                                bmhd_fps = play_speed > 0 ? 60 / play_speed : 0;
                                 // Keeps the rate at least 1, so the 1000 / bmhd_fps sleep below
                                 // never divides by zero.
                                 if (bmhd_fps < 1) { bmhd_fps = 1; }
@@ -562,13 +563,6 @@ public class Anim
                                 if (decode_body(frame_type, one, compression))
                                 {
                                     Array.Copy(one, two, one.Length);
-                                }
-                                // Chunk data is padded to an even length, so an odd-sized BODY is
-                                // followed by one pad byte.
-                                if ((nbrsize & 1) == 1)
-                                {
-                                    is_odd = new byte[1];
-                                    st.Read(is_odd, 0, is_odd.Length);
                                 }
                                 page_done = true;
                                 break;
@@ -647,6 +641,14 @@ public class Anim
                                 byte[] ignore_block = new byte[chunk_size(nbrsize, st)];
                                 st.Read(ignore_block, 0, ignore_block.Length);
                                 break;
+                        }
+
+                        // Chunk data is padded to an even length, so an odd-sized chunk is
+                        // followed by one pad byte.
+                        if (id != "FORM" && (nbrsize & 1) == 1)
+                        {
+                            is_odd = new byte[1];
+                            st.Read(is_odd, 0, is_odd.Length);
                         }
 
                         if (page_done) { break; }
@@ -740,8 +742,8 @@ public class Anim
 
                 l = poff[i];
                 int acc = 0;
-                // An offset of 0 means this plane and all later planes are unchanged.
-                if (l == 0) { break; }
+                // An offset of 0 means this plane is unchanged.
+                if (l == 0) { continue; }
                 if (l < 0 || l >= data.Length) { break; }
                 int num_code;
                 while (true)
