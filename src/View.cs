@@ -280,6 +280,17 @@ public class View:Form
 			Console.WriteLine("Loading: {0}", file);
 			if (file != "")
 			{
+				// Same stop, wait and clear order as Open, so the old worker has ended before
+				// open_media starts a new one.
+				stop_playback = true;
+				if (backgroundThread != null)
+				{
+					do
+					{
+						Thread.Sleep(500);
+					} while (backgroundThread.IsAlive);
+				}
+				stop_playback = false;
 				if (open_media(file))
 				{
 					// Only the first dropped file that loads is shown. The later files are
