@@ -922,6 +922,7 @@ public class View:Form
 		}
 		
 		Application.EnableVisualStyles();
+		new Intro().ShowDialog();
 	
 		Application.Run(new View(myfile));
 	}
