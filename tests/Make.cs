@@ -46,7 +46,7 @@ static class Make
         return Cat(id, BE(d.Length, 4), d, new byte[d.Length & 1]);
     }
 
-    /// <summary>A RIFF chunk, or a LIST when type is given.</summary>
+    /// <summary>A RIFF chunk: id, little-endian size, data (RIFF and LIST put their type first).</summary>
     public static byte[] Riff(string id, params object[] data)
     {
         byte[] d = Cat(data);
