@@ -34,6 +34,9 @@ public class SlideShowTests
         Form1 form = new Form1();
         form.Show();
         OpenFileDialog dialog = Get<OpenFileDialog>(form, "oFileD");
+        // Mono's dialog hangs if it closes while it still makes thumbnails of the images in the
+        // folder it shows, which is the folder it remembers unless it is given one without images.
+        dialog.InitialDirectory = Environment.CurrentDirectory;
         Timer answer = new Timer { Interval = 50 };
         answer.Tick += (s, e) =>
         {
