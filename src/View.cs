@@ -559,6 +559,8 @@ public class View:Form
 		// Resets both flags so that a new load always starts playing, even after Stop or Pause.
 		pause_playback = false;
 		stop_playback = false;
+		// Only stills measure their load time; an animation must not show the one before it.
+		info_time = 0;
 		
 		Text = full + " - Cybiko Viewer";
 
