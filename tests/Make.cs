@@ -130,6 +130,28 @@ static class Make
         Assert.True(done());
     }
 
+    /// <summary>Runs press, closes the message box it shows, and returns the box's text or null.</summary>
+    public static string MessageOf(Action press)
+    {
+        string text = null;
+        System.Windows.Forms.Timer close = new System.Windows.Forms.Timer { Interval = 50 };
+        close.Tick += (s, e) =>
+        {
+            foreach (Form box in Application.OpenForms)
+            {
+                if (box.GetType().Name != "MessageBoxForm") continue;
+                close.Stop();
+                text = Get<string>(box, "msgbox_text");
+                box.Close();
+                return;
+            }
+        };
+        close.Start();
+        press();
+        close.Stop();
+        return text;
+    }
+
     public static int Rgb(Image i, int x, int y)
     {
         return ((Bitmap)i).GetPixel(x, y).ToArgb() & 0xFFFFFF;

@@ -83,4 +83,17 @@ public class SlideShowTests
 
         Assert.Equal(images.Select((f, i) => (i + 1) + " : " + f), Show(form, false));
     }
+
+    [Fact]
+    public void StartRefusesATimeThatIsNotANumber()
+    {
+        Form1 form = Opened(Images());
+        File.Delete("tmp/refused.txt");
+        Get<TextBox>(form, "textBox2").Text = "2.x";
+        Get<TextBox>(form, "tBname").Text = "refused";
+        Assert.Equal("Замените точку на запятую!", MessageOf(Get<Button>(form, "bStart").PerformClick));
+        Assert.Null(form.LogWindow);
+        Assert.False(Get<Timer>(form, "timerName").Enabled);
+        Assert.False(File.Exists("tmp/refused.txt"));
+    }
 }

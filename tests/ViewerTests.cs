@@ -198,6 +198,48 @@ public class ViewerTests
     }
 
     [Fact]
+    public void InformationShowsTheLoadTimeOfAStillAndTheFramesOfAnAnimation()
+    {
+        Viewer p = new Viewer();
+        // 496000 black pixels in runs of 62: enough work that the load takes a millisecond or more.
+        Assert.True(p.v.open_media(Save("big.qoi", Cat("qoif", BE(2000, 4), BE(248, 4), 4, 0, Enumerable.Repeat((byte)0xFD, 8000).ToArray(), new byte[7], 1))));
+        long time = Get<long>(p.v, "info_time");
+        Assert.InRange(time, 1, 10000);
+        Assert.Equal("2000 x 248 x 32\nQuite Okay Image (QOI)\nCompressed\nTime Taken: " + time, MessageOf(() => p.Menu("Information")));
+
+        p.Play(Save("info.cvc", Cvc(25, new object[] { 1, Cat(4, 0) }, new object[] { 1, Cat(4, 0xFF) })));
+        Assert.Equal("8 x 2 x 2\nCybiko Video\nCVD1\n2 frames @ 25 fps", MessageOf(() => p.Menu("Information")));
+    }
+
+    [Fact]
+    public void ReplayWaitsForTheWorkerThenPlaysTheFileAgainFromItsFirstFrame()
+    {
+        // A white frame, then seven black ones.
+        Viewer p = new Viewer();
+        Assert.True(p.v.open_media(Save("replay.cvc", Cvc(20, Enumerable.Range(0, 8).Select(i => new object[] { 1, Cat(4, i == 0 ? 0 : 0xFF) }).ToArray()))));
+        Thread old = p.worker;
+        Make.Until(() => p.frames.Count > 1);
+        p.Menu("Replay");
+        Assert.False(old.IsAlive);
+        Assert.True(p.worker.Join(5000));
+        List<int> shown = p.frames.Select(f => Rgb(f, 0, 0)).ToList();
+        int again = shown.LastIndexOf(White);
+        Assert.InRange(again, 2, 8);
+        Assert.Equal(Enumerable.Repeat(Black, 7), shown.Skip(again + 1));
+    }
+
+    [Fact]
+    public void QuitEndsThePlayingWorkerAndClosesTheWindow()
+    {
+        Viewer p = new Viewer();
+        Assert.True(p.v.open_media(Save("quit.cvc", Cvc(20, Enumerable.Range(0, 40).Select(i => new object[] { 1, Cat(4, 0xFF) }).ToArray()))));
+        Make.Until(() => p.frames.Count > 0);
+        p.Menu("Quit");
+        Assert.False(p.worker.IsAlive);
+        Assert.True(p.v.IsDisposed);
+    }
+
+    [Fact]
     public void StopEndsAndPauseHoldsTheWorker()
     {
         object[][] frames = Enumerable.Range(0, 40).Select(i => new object[] { 1, Cat(4, i % 2 * 0xFF) }).ToArray();
