@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
@@ -54,6 +55,12 @@ public class ViewerTests
         {
             v.actionPerformed(new ToolStripMenuItem(text), null);
         }
+    }
+
+    /// <summary>A 20 fps CVC of one-run frames: frame i fills the screen with byte fill(i).</summary>
+    static string Runs(string name, int count, Func<int, int> fill)
+    {
+        return Save(name, Cvc(20, Enumerable.Range(0, count).Select(i => new object[] { 1, Cat(4, fill(i)) }).ToArray()));
     }
 
     static int[] Row(Image i, int y, params int[] xs)
@@ -216,7 +223,7 @@ public class ViewerTests
     {
         // A white frame, then seven black ones.
         Viewer p = new Viewer();
-        Assert.True(p.v.open_media(Save("replay.cvc", Cvc(20, Enumerable.Range(0, 8).Select(i => new object[] { 1, Cat(4, i == 0 ? 0 : 0xFF) }).ToArray()))));
+        Assert.True(p.v.open_media(Runs("replay.cvc", 8, i => i == 0 ? 0 : 0xFF)));
         Thread old = p.worker;
         Make.Until(() => p.frames.Count > 1);
         p.Menu("Replay");
@@ -232,7 +239,7 @@ public class ViewerTests
     public void QuitEndsThePlayingWorkerAndClosesTheWindow()
     {
         Viewer p = new Viewer();
-        Assert.True(p.v.open_media(Save("quit.cvc", Cvc(20, Enumerable.Range(0, 40).Select(i => new object[] { 1, Cat(4, 0xFF) }).ToArray()))));
+        Assert.True(p.v.open_media(Runs("quit.cvc", 40, i => 0xFF)));
         Make.Until(() => p.frames.Count > 0);
         p.Menu("Quit");
         Assert.False(p.worker.IsAlive);
@@ -242,9 +249,8 @@ public class ViewerTests
     [Fact]
     public void StopEndsAndPauseHoldsTheWorker()
     {
-        object[][] frames = Enumerable.Range(0, 40).Select(i => new object[] { 1, Cat(4, i % 2 * 0xFF) }).ToArray();
         Viewer p = new Viewer();
-        Assert.True(p.v.open_media(Save("long.cvc", Cvc(20, frames))));
+        Assert.True(p.v.open_media(Runs("long.cvc", 40, i => i % 2 * 0xFF)));
         Make.Until(() => p.frames.Count > 0);
         p.Menu("Pause");
         Thread.Sleep(100);
@@ -261,9 +267,8 @@ public class ViewerTests
     [Fact]
     public void DroppingAFileStopsThePlayingAnimation()
     {
-        object[][] frames = Enumerable.Range(0, 40).Select(i => new object[] { 1, Cat(4, 0xFF) }).ToArray();
         Viewer p = new Viewer();
-        Assert.True(p.v.open_media(Save("black.cvc", Cvc(20, frames))));
+        Assert.True(p.v.open_media(Runs("black.cvc", 40, i => 0xFF)));
         Thread old = p.worker;
         Make.Until(() => p.frames.Count > 0);
         byte[] whiteFrame = FlicFrame(FlicChunk(4, LE(1, 2), 0, 1, 255, 255, 255), FlicChunk(16, new byte[8]));
