@@ -208,11 +208,11 @@ public class ViewerTests
     public void InformationShowsTheLoadTimeOfAStillAndTheFramesOfAnAnimation()
     {
         Viewer p = new Viewer();
-        // 496000 black pixels in runs of 62: enough work that the load takes a millisecond or more.
-        Assert.True(p.v.open_media(Save("big.qoi", Cat("qoif", BE(2000, 4), BE(248, 4), 4, 0, Enumerable.Repeat((byte)0xFD, 8000).ToArray(), new byte[7], 1))));
+        // 4960000 black pixels in runs of 62: enough work that the load takes tens of milliseconds, well over the 1 ms it needs.
+        Assert.True(p.v.open_media(Save("big.qoi", Cat("qoif", BE(2000, 4), BE(2480, 4), 4, 0, Enumerable.Repeat((byte)0xFD, 80000).ToArray(), new byte[7], 1))));
         long time = Get<long>(p.v, "info_time");
         Assert.InRange(time, 1, 10000);
-        Assert.Equal("2000 x 248 x 32\nQuite Okay Image (QOI)\nCompressed\nTime Taken: " + time, MessageOf(() => p.Menu("Information")));
+        Assert.Equal("2000 x 2480 x 32\nQuite Okay Image (QOI)\nCompressed\nTime Taken: " + time, MessageOf(() => p.Menu("Information")));
 
         p.Play(Save("info.cvc", Cvc(25, new object[] { 1, Cat(4, 0) }, new object[] { 1, Cat(4, 0xFF) })));
         Assert.Equal("8 x 2 x 2\nCybiko Video\nCVD1\n2 frames @ 25 fps", MessageOf(() => p.Menu("Information")));
