@@ -280,17 +280,7 @@ public class View:Form
 			Console.WriteLine("Loading: {0}", file);
 			if (file != "")
 			{
-				// Same stop, wait and clear order as Open, so the old worker has ended before
-				// open_media starts a new one.
-				stop_playback = true;
-				if (backgroundThread != null)
-				{
-					do
-					{
-						Thread.Sleep(500);
-					} while (backgroundThread.IsAlive);
-				}
-				stop_playback = false;
+				stop_worker();
 				if (open_media(file))
 				{
 					// Only the first dropped file that loads is shown. The later files are
@@ -343,19 +333,7 @@ public class View:Form
 
 				if (open.ShowDialog() == DialogResult.OK)
 				{
-					// The worker thread watches stop_playback. Set it, wait until the thread has
-					// exited, then clear it. If the flag were cleared too early, the old thread
-					// would keep running. If it were left set, the new playback would stop at
-					// once.
-					stop_playback = true;
-					if (backgroundThread != null)
-					{
-						do
-						{
-							Thread.Sleep(500);
-						} while (backgroundThread.IsAlive);
-					}
-					stop_playback = false;
+					stop_worker();
 					current_file = open.FileName;
 					open_media(current_file);
 				}
@@ -491,17 +469,8 @@ public class View:Form
 				
 				break;
 				case "Replay":
-				// Replay follows the same stop, wait and clear order as Open, then reloads
-				// current_file.
-				stop_playback = true;
-				if (backgroundThread != null)
-				{
-					do
-					{
-						Thread.Sleep(500);
-					} while (backgroundThread.IsAlive);
-				}
-				stop_playback = false;
+				// Replay stops the worker like Open, then reloads current_file.
+				stop_worker();
 				open_media(current_file);
 				break;
 				
@@ -517,15 +486,7 @@ public class View:Form
 
 						if (open.ShowDialog() == DialogResult.OK)
 						{
-							stop_playback = true;
-							if(backgroundThread != null)
-							{
-								do
-								{
-									Thread.Sleep(500);
-								} while (backgroundThread.IsAlive);
-							}
-							stop_playback = false;
+							stop_worker();
 							current_file = open.FileName;
 							open_media(current_file);
 						}
@@ -540,6 +501,24 @@ public class View:Form
 
 	}
 	
+	/// <summary>
+	/// The worker thread watches stop_playback. Set it, wait until the thread has exited, then
+	/// clear it. If the flag were cleared too early, the old thread would keep running. If it
+	/// were left set, the new playback would stop at once.
+	/// </summary>
+	void stop_worker()
+	{
+		stop_playback = true;
+		if (backgroundThread != null)
+		{
+			do
+			{
+				Thread.Sleep(500);
+			} while (backgroundThread.IsAlive);
+		}
+		stop_playback = false;
+	}
+
 	/// <summary>
 	/// Returns true when any format loaded. Still images are decoded here, on the UI thread.
 	/// Animations are handed to a new background thread that receives this form and reads the
