@@ -582,6 +582,14 @@ public class Anim
                                 {
                                     Console.WriteLine("--> Extra Half Bright");
                                     hb = true;
+                                    // A CMAP read before this has only the full-bright colours,
+                                    // so the half-bright entries are made from them here.
+                                    for (int h = 0; h < 32; h++)
+                                    {
+                                        my_rgb_r[32 + h] = my_rgb_r[h] >> 1;
+                                        my_rgb_g[32 + h] = my_rgb_g[h] >> 1;
+                                        my_rgb_b[32 + h] = my_rgb_b[h] >> 1;
+                                    }
                                 }
 
                                 if ((camg_value & 2048) == 2048)
@@ -617,7 +625,7 @@ public class Anim
                                 }
 
                                 // Half-bright entries 32 and up are the first palette entries at
-                                // half intensity. hb is only set when CAMG came before CMAP.
+                                // half intensity. When CAMG comes after CMAP, its case makes them.
                                 if (hb)
                                 {
                                     m = 0;
@@ -873,11 +881,10 @@ public class Anim
                             }
                         }
 
-                        // 128 stops decoding here.
+                        // 128 is a no-op.
                         if (p == 128)
                         {
-                            Console.WriteLine("End byte found! {0} / {1}", f_p, frame_size);
-                            break;
+                            Console.WriteLine("No-op byte found! {0} / {1}", f_p, frame_size);
                         }
 
                         // 129-255: the next byte is repeated 257-p times (255-p+2). Example: 254

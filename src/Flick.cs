@@ -58,6 +58,7 @@ public class Flick
 			byte[] data = new byte[128];
 			sR.Read(data, 0,data.Length);
 			int type = byte_swap(data[4], data[5]);
+			int speed = byte_swap(data[0x10],data[0x11]);
 
 			if (type == 44817)
 			{
@@ -65,7 +66,7 @@ public class Flick
 				frame.info_comp = "FLI (0xAF11)";
 				int fps = byte_swap(data[0x10],data[0x11]);
 				Console.WriteLine("FPS: " + fps);
-				bmhd_fps = 70/byte_swap(data[0x10],data[0x11]);
+				bmhd_fps = speed > 0 ? 70/speed : 0;
 			    got = true;
 			}
 			else
@@ -73,15 +74,20 @@ public class Flick
 				{
 					frame.info_comp = "FLC (0xAF12)";
 					Console.WriteLine("New FLC file");
-					bmhd_fps = 1000/byte_swap(data[0x10],data[0x11]);
+					bmhd_fps = speed > 0 ? 1000/speed : 0;
 					got = true;
 				}
 				else
 				{
 					frame.info_comp = "Unknown FLI/FLC";
 					Console.WriteLine("Unknown FLI/FLC Type" + type);
-					bmhd_fps = 1000/byte_swap(data[0x10],data[0x11]);
+					bmhd_fps = speed > 0 ? 1000/speed : 0;
 				}
+
+			// A zero speed, or a frame longer than a second, plays at 1 fps, so the
+			// 1000/bmhd_fps sleep in run never divides by zero.
+			if (bmhd_fps < 1)
+				bmhd_fps = 1;
 
 			// I guess we can have dimensions in the header too
 			bmhd_w = byte_swap(data[0x08], data[0x09]);
@@ -101,7 +107,8 @@ public class Flick
           if (System.IO.File.Exists(fn))
           {
 
-    			Stream sR = File.OpenRead(fn);
+    			using (Stream sR = File.OpenRead(fn))
+    			{
 
 			    byte[] data = new byte[128];
 			    sR.Read(data, 0,data.Length);
@@ -148,8 +155,6 @@ public class Flick
 				        int ch_size = swp(b_chunk[0], b_chunk[1], b_chunk[2], b_chunk[3]);
 				        int ch_type = byte_swap(b_chunk[4], b_chunk[5]);
 				        int ch_len = ch_size < 6 ? 0 : (int)Math.Min(ch_size - 6, sR.Length - sR.Position);
-
-						got_frame = false;
 
 						switch(ch_type)
 						{
@@ -379,6 +384,7 @@ public class Flick
 				}
                 frame.set_play_button();
                 sR.Close();
+    			}
       	    }
 		}
 		catch (IOException ex)

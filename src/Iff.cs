@@ -24,7 +24,7 @@ public class Iff
 
 	*/
 
-	private void cydraw(byte[] from, int width, int height, int planes)
+	private void cydraw(byte[] from, int width, int height, int planes, int mask)
 	{
 	int WChunk = 0;						// x position within the current scanline
 	int Offset = 0;						// point at offset of main ILBM storage
@@ -254,7 +254,8 @@ public class Iff
 
 		}	// Columns
 
-	Offset += Col_cnt*planes;
+	// a mask plane, when there is one, follows the bit planes of each row
+	Offset += Col_cnt*(planes + mask);
 
 	} // Rows
 	}
@@ -385,6 +386,7 @@ public class Iff
 	        		bmhd_h  = byte_swap(b_bhead[3],b_bhead[2]);
 	        		planes  = b_bhead[8];
 	        		compress  = b_bhead[10];
+	        		extra_mask = b_bhead[9] == 1 ? 1 : 0;
 
 	        		rgb = new int[bmhd_w*bmhd_h];
 
@@ -397,7 +399,7 @@ public class Iff
 
 					// how many bytes we need for the whole row and the image
 
-					row_bytes = padx * height * planes;
+					row_bytes = padx * height * (planes + extra_mask);
 
 					Console.WriteLine("Loading Bitmap Header");
 		        	Console.WriteLine("--> Size  : {0}", chunk_size);
@@ -475,6 +477,14 @@ public class Iff
         		    {
         		    	Console.WriteLine("--> Extra Half Bright (EHB)");
 		            	extraHalfBrite = true;
+
+		            	// a CMAP read before this has only the full-bright colours, so halve them here
+		            	for (int h = 0; h < 32; h++)
+		            	{
+		            		my_rgb_r[32+h] = my_rgb_r[h] >> 1;
+		            		my_rgb_g[32+h] = my_rgb_g[h] >> 1;
+		            		my_rgb_b[32+h] = my_rgb_b[h] >> 1;
+		            	}
         	    	}
 
 		            if ((camgd & 0x00000800) == 0x00000800)
@@ -502,6 +512,10 @@ public class Iff
 			    		sR.Read(c_unk, 0,c_unk.Length);
 			    		break;
 	          	}
+
+	          	// chunk data is padded to an even length, so an odd-sized chunk is followed by a pad byte
+	          	if ((chunk_size & 1) == 1)
+	          		sR.ReadByte();
 
 	      	} while (!pic_data);
 
@@ -556,8 +570,7 @@ public class Iff
 
 					  		if (n == 128)
 					  		{
-					  			Console.WriteLine("End byte found! {0} / {1}",mp,chunk_remain);
-					  			stop = true;
+					  			Console.WriteLine("No-op byte found! {0} / {1}",mp,chunk_remain);
 					  		}
 
 					  		if (n > 128)
@@ -589,7 +602,7 @@ public class Iff
 
      		// writes out the RGB byte (32 bit) data for the bitmap into the array rgb[]
 
-			cydraw(from, width, height, planes);
+			cydraw(from, width, height, planes, extra_mask);
 
 			}
 		}	// file exists

@@ -91,6 +91,8 @@ public class Qoi
                 bmhd_d = bit_depth * 8;
                 rgb = new int[bmhd_w * bmhd_h];
                 my_rgba[] raw = new my_rgba[width * height];
+                // Every image starts with an empty colour cache.
+                cache = new my_rgba[64];
                 int qpos = 0;
                 int pointer = 14;
                 my_rgba p;

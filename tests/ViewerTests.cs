@@ -113,6 +113,20 @@ public class ViewerTests
         Assert.Equal(new[] { 16, 2, 2 }, new[] { v.info_w, v.info_h, v.info_d });
         Assert.Equal("Amiga ILBM", v.info_type);
 
+        // Six planes and a mask plane in each row, after an odd-sized ANNO; CAMG after CMAP makes
+        // entries 32 and up the first colours at half brightness.
+        Assert.True(v.open_media(Save("ehb.iff", Iff("FORM", "ILBM", Iff("ANNO", "odd"),
+            Iff("BMHD", BE(8, 2), BE(2, 2), 0, 0, 0, 0, 6, 1, 0, 0, new byte[8]),
+            Iff("CMAP", 255, 0, 0, 0, 255, 0), Iff("CAMG", BE(0x80, 4)),
+            Iff("BODY", 0x40, 0, new byte[8], 0x60, 0, 0xFF, 0, 0x80, 0, new byte[10], 0xFF, 0)))));
+        Assert.Equal(new[] { Red, 0x007F00, 0x7F0000, Green }, Row(v.pictureBox.Image, 0, 0, 1, 2).Concat(Row(v.pictureBox.Image, 1, 0)));
+
+        // A second image on the same decoder starts from an empty colour cache.
+        Qoi q = new Qoi();
+        Assert.True(q.load(Save("red.qoi", Cat("qoif", BE(1, 4), BE(1, 4), 4, 0, 0xFE, 255, 0, 0, new byte[7], 1))));
+        Assert.True(q.load(Save("index.qoi", Cat("qoif", BE(1, 4), BE(1, 4), 4, 0, 50, new byte[7], 1))));
+        Assert.Equal(Black, q.rgb[0] & 0xFFFFFF);
+
         Assert.False(v.open_media(""));
         Assert.False(v.open_media(System.IO.Path.Combine(Dir, "missing.qoi")));
     }
@@ -179,6 +193,14 @@ public class ViewerTests
         Assert.Equal(new[] { Red, Green, Green, Red }, Row(f[0], 0, 0, 1).Concat(Row(f[0], 1, 1, 2)));
         Assert.Equal(new[] { Green, Red, Green }, Row(f[1], 0, 3).Concat(Row(f[1], 1, 0, 3)));
         Assert.Equal(new[] { 4, 2 }, new[] { p.v.info_w, p.v.info_h });
+
+        // A zero speed, and a frame longer than a second, play at 1 fps.
+        foreach (int speed in new[] { 0, 2000 })
+        {
+            p = new Viewer();
+            Assert.Single(p.Play(Save("slow.flc", Flic(0xAF12, speed, FlicFrame(FlicChunk(16, new byte[8]))))));
+            Assert.Equal(1, p.v.info_fps);
+        }
     }
 
     [Fact]
@@ -202,6 +224,13 @@ public class ViewerTests
         // reltime 6 is a tenth of a second.
         Assert.InRange(p.times[2] - p.times[1], 80, 400);
         Assert.Equal("Amiga ILBM Animation", p.v.info_type);
+
+        // Six planes, extra half-bright set by a CAMG after the CMAP: index 32 is half red.
+        p = new Viewer();
+        f = p.Play(Save("ehb.anim", Iff("FORM", "ANIM", Iff("FORM", "ILBM",
+            Iff("BMHD", BE(8, 2), BE(1, 2), 0, 0, 0, 0, 6, 0, 0, 0, new byte[8]),
+            Iff("CMAP", 255, 0, 0), Iff("CAMG", BE(0x80, 4)), Iff("BODY", new byte[10], 0x80, 0)))));
+        Assert.Equal(0x7F0000, Rgb(f[0], 0, 0));
     }
 
     [Fact]
