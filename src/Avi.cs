@@ -46,7 +46,7 @@ public class Avi {
 		
 		if ( File.Exists(fn) ) {
 			
-			Stream inp = File.OpenRead(fn);
+			using ( Stream inp = File.OpenRead(fn) ) {
 			
 			// Main Variables
 			bool	done = false;
@@ -138,7 +138,7 @@ public class Avi {
 							
 							cc = cc.ToLower();
 							
-							if ( ! ( cc.Equals("msvc") || cc.Equals("dib " ) ) ) {
+							if ( fcc.Equals("vids") && ! ( cc.Equals("msvc") || cc.Equals("dib " ) ) ) {
 								retval = false;
 							}
 							
@@ -183,6 +183,9 @@ public class Avi {
 							break;
 						}
 					}
+					
+					// Chunk data is padded to an even length
+					inp.Seek( size & 1, SeekOrigin.Current );
 				}
 				
 				if ( size == 0 ) {	// Panic Exit! File's cut short or altered
@@ -198,6 +201,7 @@ public class Avi {
 			}
 			
 			inp.Close();
+			}
 		}
 		
 		else {
@@ -215,7 +219,7 @@ public class Avi {
 			
 			if ( File.Exists(fn) ) {
 				
-				Stream inp = File.OpenRead(fn);
+				using ( Stream inp = File.OpenRead(fn) ) {
 				
 				// Main Variables
 				bool	done = false;
@@ -326,7 +330,11 @@ public class Avi {
 									quot     = swp( buf56[20], buf56[21], buf56[22], buf56[23] );
 									base_val = swp( buf56[24], buf56[25], buf56[26], buf56[27] );
 									
-									bmhd_fps = base_val / quot;
+									// A rate under 1 fps, or an unset rate or scale, plays at 1 fps
+									bmhd_fps = quot > 0 ? base_val / quot : 0;
+									if ( bmhd_fps < 1 ) {
+										bmhd_fps = 1;
+									}
 									
 									Console.WriteLine ( "  Rate: " + base_val + " / " + quot
 														+ " [" + bmhd_fps + "]" );
@@ -378,6 +386,9 @@ public class Avi {
 								break;
 							}
 						}
+						
+						// Chunk data is padded to an even length
+						inp.Seek( size & 1, SeekOrigin.Current );
 					}
 					
 					if ( size == 0 ) {	// Panic Exit! File's cut short or altered
@@ -434,12 +445,21 @@ public class Avi {
 					
 					for ( int i=0; i < bmhd_frames; i++ ) {		// Frame
 
-						inp.Read( strbuf, 0, strbuf.Length );
+						if ( inp.Read( strbuf, 0, strbuf.Length ) < strbuf.Length ) {
+							break;
+						}
 						
 						size = swp( strbuf[4], strbuf[5], strbuf[6], strbuf[7] );
 						
 						if ( size > inp.Length - inp.Position ) {
 							break;
+						}
+						
+						// Video frames are ##db or ##dc; sound and other chunks are skipped, uncounted
+						if ( ! ( strbuf[2] == 'd' && ( strbuf[3] == 'b' || strbuf[3] == 'c' ) ) ) {
+							inp.Seek( size + ( size & 1 ), SeekOrigin.Current );
+							i--;
+							continue;
 						}
 						
 						if ( size > 0 ) {	// Always redraw, just not new data!
@@ -449,6 +469,7 @@ public class Avi {
 							}
 							
 							inp.Read( buf_x, 0, buf_x.Length );
+							inp.Seek( size & 1, SeekOrigin.Current );
 							
 							int n=0, r;
 							
@@ -456,12 +477,15 @@ public class Avi {
 							
 								case	0: {	// Direct DIB Plug... (FLIP VERT)
 									
-									if ( buf_x.Length < bmhd_w * bmhd_h * 3 ) {
+									// Each row is padded to a multiple of 4 bytes
+									int stride = ( bmhd_w*3 + 3 ) / 4 * 4;
+									
+									if ( buf_x.Length < stride * bmhd_h ) {
 										break;
 									}
 									
 									for ( int y=0; y < bmhd_h; y++ ) {
-										r = ( bmhd_h - 1 - y ) * (bmhd_w*3);
+										r = ( bmhd_h - 1 - y ) * stride;
 										
 										for ( int x=0; x < bmhd_w; x++ ) {
 											
@@ -517,6 +541,7 @@ public class Avi {
 				Console.WriteLine ( "Finished Avi!" );
 				
 				inp.Close();
+				}
 			}
 			else {
 				
@@ -527,6 +552,7 @@ public class Avi {
 			
 			Console.WriteLine( "AVI : Problem loading the file!" );
 			Console.WriteLine( e );
+			frame.set_play_button();
 		}
 	}
 }
