@@ -96,4 +96,17 @@ public class SlideShowTests
         Assert.False(Get<Timer>(form, "timerName").Enabled);
         Assert.False(File.Exists("tmp/refused.txt"));
     }
+
+    [Fact]
+    public void StartWithNoFilesShowsNothing()
+    {
+        Form1 form = new Form1();
+        form.Show();
+        File.Delete("tmp/none.txt");
+        Get<TextBox>(form, "tBname").Text = "none";
+        Get<Button>(form, "bStart").PerformClick();
+        Assert.Null(form.LogWindow);
+        Assert.False(Get<Timer>(form, "timerName").Enabled);
+        Assert.False(File.Exists("tmp/none.txt"));
+    }
 }

@@ -43,10 +43,12 @@ namespace VIEW
         private void SI(string pathImage)   // SI - SetImage
         {
             // Each call makes a new Bitmap from a file path; the path must exist, or Bitmap
-            // throws.
+            // throws. The one shown before is released once the new one replaces it.
+            Bitmap shown = ImageII;
             ImageII = new Bitmap(pathImage);                            // выставляю картнику для битмапа                                     
             LogPict.SizeMode = PictureBoxSizeMode.StretchImage;         // картинка изменяется по размеру форма
             LogPict.Image = ImageII;                                    // вывожу картинку на пикбокс
+            if (shown != null) shown.Dispose();                         // освобождаю прежнюю картинку и её файл
             LogWindow.Refresh();                                        // обновить
             Application.DoEvents();                                     // дать окну отрисоваться
         }
@@ -63,6 +65,7 @@ namespace VIEW
         private void bOpen_Click(object sender, EventArgs e)
         {
             lFiles.Items.Clear();           // очищаю список перед
+            names = null;                   // и имена вместе с ним
             if (oFileD.ShowDialog() == DialogResult.OK)         // если диалоговое окно выбора спокойно отработало
             {
                 string[] files = oFileD.FileNames;      // то мы в переменную идем и сохраняем строчку, которая состоит из пути до файла, с расширением
@@ -77,7 +80,7 @@ namespace VIEW
                 }
                 lCount.Text = lFiles.Items.Count.ToString();  // узнаем итоговое количество
             }
-            // names stays null if no selection was ever confirmed, and then the count is 0.
+            // names stays null if the selection was not confirmed, and then the count is 0.
             ifg = names == null ? 0 : names.Count();      // определяем количество имен
         }
 
@@ -87,7 +90,7 @@ namespace VIEW
         {
             
             
-            bool flag = false; // признак неправильного параметра
+            bool flag = names == null; // признак неправильного параметра или того, что файлы не выбраны
             
             try         // проверка корректности введения времени
             {
