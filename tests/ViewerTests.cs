@@ -158,12 +158,12 @@ public class ViewerTests
         p = new Viewer();
         Assert.Null(MessageOf(() => f = p.Play(Save("sound.avi", Riff("RIFF", "AVI ",
             Riff("LIST", "hdrl", Riff("avih", new byte[16], LE(1, 4), new byte[36]),
-                Riff("LIST", "strl", Riff("strh", "vids", "DIB ", new byte[12], LE(2, 4), LE(1, 4), new byte[28]),
-                    Riff("strf", LE(40, 4), LE(3, 4), LE(2, 4), LE(1, 2), LE(24, 2), new byte[24]), Riff("strn", "v"), 0),
                 Riff("LIST", "strl", Riff("strh", "auds", LE(1, 4), new byte[12], LE(1, 4), LE(8000, 4), new byte[28]),
-                    Riff("strf", LE(1, 2), LE(1, 2), LE(8000, 4), LE(8000, 4), LE(1, 2), LE(8, 2)))),
-            Riff("LIST", "movi", Riff("01wb", 1, 2, 3), 0,
-                Riff("00db", 255, 255, 255, 0, 0, 0, 255, 255, 255, 0, 0, 0, 255, 0, 0, 0, 255, 0, 0, 0, 255, 0, 0, 0)))))));
+                    Riff("strf", LE(1, 2), LE(1, 2), LE(8000, 4), LE(8000, 4), LE(1, 2), LE(8, 2)), Riff("strn", "s"), 0),
+                Riff("LIST", "strl", Riff("strh", "vids", "DIB ", new byte[12], LE(2, 4), LE(1, 4), new byte[28]),
+                    Riff("strf", LE(40, 4), LE(3, 4), LE(2, 4), LE(1, 2), LE(24, 2), new byte[24]))),
+            Riff("LIST", "movi", Riff("00wb", 1, 2, 3), 0,
+                Riff("01db", 255, 255, 255, 0, 0, 0, 255, 255, 255, 0, 0, 0, 255, 0, 0, 0, 255, 0, 0, 0, 255, 0, 0, 0)))))));
         Assert.Single(f);
         Assert.Equal(new[] { Blue, Green, Red, White, Black, White }, Row(f[0], 0, 0, 1, 2).Concat(Row(f[0], 1, 0, 1, 2)));
         Assert.Equal(new[] { 3, 2, 1, 1 }, new[] { p.v.info_w, p.v.info_h, p.v.info_frames, p.v.info_fps });
