@@ -536,6 +536,7 @@ public class Anim
                                 // after BMHD. Before that, one stays empty and the check after the
                                 // chunk loop ends playback.
                                 rgb = new int[bmhd_w * bmhd_h];
+                                frame.Dispose();
                                 frame = new Bitmap(bmhd_w, bmhd_h);
                                 rect = new System.Drawing.Rectangle(0, 0, frame.Width, frame.Height);
                                 a = needed(bmhd_w);
@@ -682,7 +683,7 @@ public class Anim
                     // stride being exactly width*4, which holds for the default 32bpp ARGB Bitmap.
                     Marshal.Copy(rgb, 0, ptr, rgb.Length);
                     frame.UnlockBits(data);
-                    this.frame.pictureBox.Image = frame;
+                    this.frame.show_frame(frame);
                     // Sleeps at least once per frame. While paused it keeps sleeping, and a stop
                     // request ends the wait.
                     do
@@ -699,6 +700,8 @@ public class Anim
                     if (bytes_pos >= finalsize) { break; }
                     if (this.frame.stop_playback) { break; }
                 }
+                // The frames shown are copies, so the worker's own bitmap is released here.
+                frame.Dispose();
             }
 
         }

@@ -514,7 +514,7 @@ public class Avi {
 							
 					        bmp.UnlockBits( bmpData );
 							
-							frame.pictureBox.Image = (Image) bmp;
+							frame.show_frame( bmp );
 						}
 						
 						do {
@@ -533,6 +533,9 @@ public class Avi {
 						}
 						
 					}
+					
+					// The frames shown are copies, so the worker's own bitmap is released here.
+					bmp.Dispose();
 					
 				}
 				

@@ -185,7 +185,7 @@ public class Cvc {
 					
 			        bmp.UnlockBits( bmpData );
 					
-					frame.pictureBox.Image = (Image) bmp;
+					frame.show_frame( bmp );
 					
 					do {
 						
@@ -204,6 +204,9 @@ public class Cvc {
 					}
 				
 				}
+				
+				// The frames shown are copies, so the worker's own bitmap is released here.
+				bmp.Dispose();
 				
 				frame.set_play_button();
 				

@@ -366,7 +366,7 @@ public class Flick
                     	Marshal.Copy(rgb, 0, pNative, rgb.Length);
                     	bagel.UnlockBits(bitmapdata);
 
-                    	frame.pictureBox.Image = bagel;
+                    	frame.show_frame(bagel);
 					}
 
     				do
@@ -382,6 +382,8 @@ public class Flick
 					if (frame.stop_playback)
 					    break;
 				}
+				// The frames shown are copies, so the worker's own bitmap is released here.
+				bagel.Dispose();
                 frame.set_play_button();
                 sR.Close();
     			}

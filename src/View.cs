@@ -504,7 +504,8 @@ public class View:Form
 	/// <summary>
 	/// The worker thread watches stop_playback. Set it, wait until the thread has exited, then
 	/// clear it. If the flag were cleared too early, the old thread would keep running. If it
-	/// were left set, the new playback would stop at once.
+	/// were left set, the new playback would stop at once. The ended worker is forgotten, so
+	/// show_frame drops the frames it still had on their way.
 	/// </summary>
 	void stop_worker()
 	{
@@ -517,6 +518,37 @@ public class View:Form
 			} while (backgroundThread.IsAlive);
 		}
 		stop_playback = false;
+		backgroundThread = null;
+	}
+
+	/// <summary>
+	/// A worker thread hands each frame it has drawn here. The picture box gets a copy, set on the
+	/// UI thread, so the worker can draw its next frame while this one is painted, and the frame
+	/// shown before is released there.
+	/// </summary>
+	public void show_frame(Bitmap drawn)
+	{
+		Bitmap copy = new Bitmap(drawn);
+		Thread worker = Thread.CurrentThread;
+
+		// Until the window has a handle nothing paints the box, so the frame is set at once.
+		if (!IsHandleCreated)
+		{
+			pictureBox.Image = copy;
+			return;
+		}
+
+		BeginInvoke((MethodInvoker)delegate
+		{
+			if (worker != backgroundThread)
+			{
+				copy.Dispose();
+				return;
+			}
+			Image shown = pictureBox.Image;
+			pictureBox.Image = copy;
+			shown.Dispose();
+		});
 	}
 
 	/// <summary>

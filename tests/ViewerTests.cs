@@ -16,8 +16,8 @@ public class ViewerTests
     const int White = 0xFFFFFF, Light = 0xC0C0C0, Dark = 0x606060, Black = 0, Red = 0xFF0000, Green = 0x00FF00, Blue = 0x0000FF;
 
     /// <summary>
-    /// A shown viewer whose worker frames are copied as the worker hands each one to the picture
-    /// box, with the time it did so.
+    /// A shown viewer that copies each new picture the UI thread sets in its picture box, with the
+    /// time it did so. Frames that a worker set itself are not counted.
     /// </summary>
     class Viewer
     {
@@ -30,24 +30,31 @@ public class ViewerTests
         {
             Thread ui = Thread.CurrentThread;
             v.Show();
+            Image last = v.pictureBox.Image;
             v.pictureBox.Invalidated += (s, e) =>
             {
-                if (Thread.CurrentThread == ui) return;
-                lock (frames)
-                {
-                    frames.Add(new Bitmap(v.pictureBox.Image));
-                    times.Add(clock.ElapsedMilliseconds);
-                }
+                if (Thread.CurrentThread != ui || v.pictureBox.Image == last) return;
+                last = v.pictureBox.Image;
+                frames.Add(new Bitmap(last));
+                times.Add(clock.ElapsedMilliseconds);
             };
         }
 
         public Thread worker { get { return Get<Thread>(v, "backgroundThread"); } }
 
+        /// <summary>Shows the frames the worker hands over until it ends.</summary>
+        public void Wait()
+        {
+            Thread t = worker;
+            Until(() => !t.IsAlive, true);
+            Application.DoEvents();
+        }
+
         /// <summary>Opens an animation and waits for its worker to end.</summary>
         public List<Bitmap> Play(string file)
         {
             Assert.True(v.open_media(file));
-            Assert.True(worker.Join(5000));
+            Wait();
             return frames;
         }
 
@@ -269,10 +276,10 @@ public class ViewerTests
         Viewer p = new Viewer();
         Assert.True(p.v.open_media(Runs("replay.cvc", 8, i => i == 0 ? 0 : 0xFF)));
         Thread old = p.worker;
-        Make.Until(() => p.frames.Count > 1);
+        Make.Until(() => p.frames.Count > 1, true);
         p.Menu("Replay");
         Assert.False(old.IsAlive);
-        Assert.True(p.worker.Join(5000));
+        p.Wait();
         List<int> shown = p.frames.Select(f => Rgb(f, 0, 0)).ToList();
         int again = shown.LastIndexOf(White);
         Assert.InRange(again, 2, 8);
@@ -284,7 +291,7 @@ public class ViewerTests
     {
         Viewer p = new Viewer();
         Assert.True(p.v.open_media(Runs("quit.cvc", 40, i => 0xFF)));
-        Make.Until(() => p.frames.Count > 0);
+        Make.Until(() => p.frames.Count > 0, true);
         p.Menu("Quit");
         Assert.False(p.worker.IsAlive);
         Assert.True(p.v.IsDisposed);
@@ -295,16 +302,19 @@ public class ViewerTests
     {
         Viewer p = new Viewer();
         Assert.True(p.v.open_media(Runs("long.cvc", 40, i => i % 2 * 0xFF)));
-        Make.Until(() => p.frames.Count > 0);
+        Make.Until(() => p.frames.Count > 0, true);
         p.Menu("Pause");
-        Thread.Sleep(100);
+        DateTime end = DateTime.Now.AddMilliseconds(100);
+        Make.Until(() => DateTime.Now > end, true);
         int held = p.frames.Count;
-        Thread.Sleep(300);
+        end = DateTime.Now.AddMilliseconds(300);
+        Make.Until(() => DateTime.Now > end, true);
         Assert.Equal(held, p.frames.Count);
         p.Menu("Pause");
-        Make.Until(() => p.frames.Count > held);
+        Make.Until(() => p.frames.Count > held, true);
         p.Menu("Stop");
         Assert.True(p.worker.Join(500));
+        Application.DoEvents();
         Assert.InRange(p.frames.Count, held + 1, 20);
     }
 
@@ -312,17 +322,28 @@ public class ViewerTests
     public void DroppingAFileStopsThePlayingAnimation()
     {
         Viewer p = new Viewer();
+        Action<string> drop = file => Call(p.v, "Form1_DragDrop", p.v, new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { file }), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy));
         Assert.True(p.v.open_media(Runs("black.cvc", 40, i => 0xFF)));
         Thread old = p.worker;
-        Make.Until(() => p.frames.Count > 0);
+        Make.Until(() => p.frames.Count > 0, true);
+        // Black frames drawn while nothing is shown must not follow the white ones.
+        Thread.Sleep(120);
         byte[] whiteFrame = FlicFrame(FlicChunk(4, LE(1, 2), 0, 1, 255, 255, 255), FlicChunk(16, new byte[8]));
-        string white = Save("white.flc", Flic(0xAF12, 20, whiteFrame, whiteFrame, whiteFrame));
-        Call(p.v, "Form1_DragDrop", p.v, new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { white }), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy));
+        drop(Save("white.flc", Flic(0xAF12, 20, whiteFrame, whiteFrame, whiteFrame)));
         Assert.False(old.IsAlive);
         int before = p.frames.Count;
-        Assert.True(p.worker.Join(5000));
+        p.Wait();
         Assert.NotEmpty(p.frames.Skip(before));
         Assert.All(p.frames.Skip(before), b => Assert.Equal(White, Rgb(b, 0, 0)));
+
+        // Nor cover a white still dropped after them.
+        Assert.True(p.v.open_media(Runs("black.cvc", 40, i => 0xFF)));
+        Make.Until(() => Rgb(p.v.pictureBox.Image, 0, 0) == Black, true);
+        Thread.Sleep(120);
+        drop(Save("white.pic", Cat(0, 0, 4, 1, 0, 0, 0, 0, 0)));
+        DateTime end = DateTime.Now.AddMilliseconds(200);
+        Make.Until(() => DateTime.Now > end, true);
+        Assert.Equal(White, Rgb(p.v.pictureBox.Image, 0, 0));
     }
 
     [Fact]
