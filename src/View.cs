@@ -454,10 +454,12 @@ public class View:Form
 						if(pause_playback == true)
 						{
 							pause_playback = false;
+							barItem[1].Image = myBitmap[2];
 						}
 						else
 						{
 							pause_playback = true;
+							barItem[1].Image = myBitmap[3];
 						}
 					}
 				}				
@@ -828,20 +830,20 @@ public class View:Form
 				
 				pb_centre();
 				
-				backgroundThread = new Thread(new ThreadStart(f.run));
-					
-					backgroundThread.Start();
-				
-					// Update play button
-				barItem[1].Image = myBitmap[2];
-
-				
+				// Set before the worker starts, because the worker sets the frame count and rate.
 				info_w = f.bmhd_w;
 				info_h = f.bmhd_h;
 				info_d = f.bmhd_d;
 				info_type = "FLI/FLC Animation";
 				info_frames = 0;
 				info_fps = 0;
+				
+				backgroundThread = new Thread(new ThreadStart(f.run));
+					
+					backgroundThread.Start();
+				
+					// Update play button
+				barItem[1].Image = myBitmap[2];
 			}
 			else
 			{

@@ -214,7 +214,7 @@ public class ViewerTests
         Assert.Equal(2, f.Count);
         Assert.Equal(new[] { Red, Green, Green, Red }, Row(f[0], 0, 0, 1).Concat(Row(f[0], 1, 1, 2)));
         Assert.Equal(new[] { Green, Red, Green }, Row(f[1], 0, 3).Concat(Row(f[1], 1, 0, 3)));
-        Assert.Equal(new[] { 4, 2 }, new[] { p.v.info_w, p.v.info_h });
+        Assert.Equal(new[] { 4, 2, 2, 50 }, new[] { p.v.info_w, p.v.info_h, p.v.info_frames, p.v.info_fps });
 
         // A zero speed, and a frame longer than a second, play at 1 fps.
         foreach (int speed in new[] { 0, 2000 })
