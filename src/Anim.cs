@@ -19,10 +19,10 @@ public class Anim
 
     /// <summary>
     /// Converts one interleaved planar picture into 32-bit pixels in rgb. Each picture line holds
-    /// `planes` rows of wn bytes, plane 0 first. Bit 7 of a byte is the leftmost of its 8 pixels,
-    /// and plane z supplies bit z of the pixel value.
+    /// `planes` rows of wn bytes, plane 0 first, then `mask` rows for a mask plane. Bit 7 of a byte
+    /// is the leftmost of its 8 pixels, and plane z supplies bit z of the pixel value.
     /// </summary>
-    void cydraw(byte[] from, int width, int height, int planes)
+    void cydraw(byte[] from, int width, int height, int planes, int mask)
     {
         int i = 0, c;
         int r = 0, g = 0, b = 0;
@@ -256,8 +256,9 @@ public class Anim
                 if (count == width) { break; }
             }
 
-            // Each picture line holds wn bytes for every plane, so the next line starts here.
-            i = (line + 1) * wn * planes;
+            // Each picture line holds wn bytes for every plane and the mask, so the next line
+            // starts here.
+            i = (line + 1) * wn * (planes + mask);
         }
     }
     /// <summary>
@@ -503,14 +504,14 @@ public class Anim
                                 {
                                     // Method 5 is the only delta method handled. A false result
                                     // leaves page_done unset, so chunk reading goes on.
-                                    if (decode_delta(delta, 5, one))
+                                    if (decode_delta(delta, 5, one, mask))
                                     {
                                         page_done = true;
                                     }
                                 }
                                 else
                                 {
-                                    if (decode_delta(delta, 5, two))
+                                    if (decode_delta(delta, 5, two, mask))
                                     {
                                         page_done = true;
                                     }
@@ -524,6 +525,8 @@ public class Anim
                                 bmhd_h = byte_swap(chbmhdb[3], chbmhdb[2]);
                                 planes = (chbmhdb[8]);
                                 compression = (chbmhdb[10]);
+                                // Masking 1 stores a mask plane after the bit planes of each line.
+                                mask = chbmhdb[9] == 1 ? 1 : 0;
                                 // A bad header stops playback at once, before any buffer is sized
                                 // from it.
                                 if (!valid_header(bmhd_w, bmhd_h, planes))
@@ -540,7 +543,7 @@ public class Anim
                                 frame = new Bitmap(bmhd_w, bmhd_h);
                                 rect = new System.Drawing.Rectangle(0, 0, frame.Width, frame.Height);
                                 a = needed(bmhd_w);
-                                bytes_pic = a * bmhd_h * planes;
+                                bytes_pic = a * bmhd_h * (planes + mask);
                                 Console.WriteLine("Loading Bitmap Header");
                                 Console.WriteLine("--> Size  : {0}", nbrsize);
                                 Console.WriteLine("--> Dimensions  : {0} x {1} x {2}", bmhd_w, bmhd_h, planes);
@@ -668,11 +671,11 @@ public class Anim
 
                     if (odd == 0)
                     {
-                        cydraw(one, bmhd_w, bmhd_h, planes);
+                        cydraw(one, bmhd_w, bmhd_h, planes, mask);
                     }
                     else
                     {
-                        cydraw(two, bmhd_w, bmhd_h, planes);
+                        cydraw(two, bmhd_w, bmhd_h, planes, mask);
                     }
 
                     // Toggled after drawing, so the next DLTA goes to the other buffer.
@@ -712,16 +715,16 @@ public class Anim
     /// <summary>
     /// Applies a method-5 byte-vertical delta to an interleaved picture in place. The planes are
     /// first copied out as separate contiguous blocks, each plane is decoded one byte column at a
-    /// time, and the result is copied back. Returns false if the buffer is too small or the method
-    /// is not 5.
+    /// time, and the result is copied back. A mask plane after the bit planes of each line is left
+    /// as it is. Returns false if the buffer is too small or the method is not 5.
     /// </summary>
-    bool decode_delta(byte[] data, int method, byte[] outframe)
+    bool decode_delta(byte[] data, int method, byte[] outframe, int mask)
     {
         bool ret = false;
         int line = needed(bmhd_w);
         int plwidth = line * bmhd_h;
         // Returns before buff is sized when outframe is smaller than the header requires.
-        if ((long)plwidth * bmhd_d > outframe.Length) { return false; }
+        if ((long)plwidth * (bmhd_d + mask) > outframe.Length) { return false; }
         byte[] buff = new byte[plwidth * bmhd_d];
 
         // copy y data frame to buffer
@@ -732,8 +735,8 @@ public class Anim
             {
                 for (int n = 0; n < line; n++)
                 {
-                    // Source offset: plane p of line m is at m*line*depth + p*line.
-                    buff[pcnt] = outframe[(p * line) + (m * line * bmhd_d) + n];
+                    // Source offset: plane p of line m is at m*line*(depth+mask) + p*line.
+                    buff[pcnt] = outframe[(p * line) + (m * line * (bmhd_d + mask)) + n];
                     pcnt++;
                 }
             }
@@ -830,7 +833,7 @@ public class Anim
             {
                 for (int n = 0; n < line; n++)
                 {
-                    outframe[oplw + (m * line * bmhd_d) + n] = buff[pcnt];
+                    outframe[oplw + (m * line * (bmhd_d + mask)) + n] = buff[pcnt];
                     pcnt++;
                 }
             }
