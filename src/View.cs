@@ -405,8 +405,9 @@ public class View:Form
 		switch(menuItem.Text)
 		{
 			case "Copy":
-				// Copy the picture box to the clipboard
-    			Clipboard.SetImage(pictureBox.Image);
+				// Copy the picture box to the clipboard. It gets its own copy, because the box's
+				// picture is released when the next frame or file replaces it.
+    			Clipboard.SetImage(new Bitmap(pictureBox.Image));
 			
 			break;
 			case "Information":

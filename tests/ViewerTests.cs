@@ -354,6 +354,8 @@ public class ViewerTests
         v.Show();
         Assert.True(v.open_media(Save("c.pic", Cat(0, 0, 4, 1, 0, 0, 0, 0, 0x1B))));
         v.actionPerformed(new ToolStripMenuItem("Copy"), null);
+        // The copied picture outlives the one shown, which the next file releases.
+        Assert.True(v.open_media(Save("red.qoi", Cat("qoif", BE(1, 4), BE(1, 4), 4, 0, 0xFE, 255, 0, 0, new byte[7], 1))));
         Application.DoEvents();
         // Mono takes the X selection once messages are pumped, and hands its BITMAP target out as
         // a serialized Bitmap; another client reads it while this thread answers the request.
