@@ -407,6 +407,10 @@ public class Anim
                             break;
                     }
 
+                    // Chunk data is padded to an even length, so an odd-sized chunk is followed
+                    // by one pad byte.
+                    if (id != "FORM" && (nbrsize & 1) == 1) { st.ReadByte(); }
+
                     if (register_read) { break; }
                 }
             }

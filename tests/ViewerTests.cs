@@ -247,10 +247,10 @@ public class ViewerTests
         Assert.InRange(p.times[2] - p.times[1], 80, 400);
         Assert.Equal("Amiga ILBM Animation", p.v.info_type);
 
-        // Six planes and a mask plane in each row; extra half-bright set by a CAMG after the CMAP
-        // makes index 32 half red.
+        // After an odd-sized ANNO, six planes and a mask plane in each row; extra half-bright set
+        // by a CAMG after the CMAP makes index 32 half red.
         p = new Viewer();
-        f = p.Play(Save("ehb.anim", Iff("FORM", "ANIM", Iff("FORM", "ILBM",
+        f = p.Play(Save("ehb.anim", Iff("FORM", "ANIM", Iff("FORM", "ILBM", Iff("ANNO", "odd"),
             Iff("BMHD", BE(8, 2), BE(2, 2), 0, 0, 0, 0, 6, 1, 0, 0, new byte[8]),
             Iff("CMAP", 255, 0, 0, 0, 255, 0), Iff("CAMG", BE(0x80, 4)), Iff("BODY", new byte[10], 0x80, 0, 0xFF, 0, 0x80, 0, new byte[10], 0xFF, 0)))));
         Assert.Equal(new[] { 0x7F0000, Green }, new[] { Rgb(f[0], 0, 0), Rgb(f[0], 0, 1) });
