@@ -155,6 +155,7 @@ public class Flick
 				        int ch_size = swp(b_chunk[0], b_chunk[1], b_chunk[2], b_chunk[3]);
 				        int ch_type = byte_swap(b_chunk[4], b_chunk[5]);
 				        int ch_len = ch_size < 6 ? 0 : (int)Math.Min(ch_size - 6, sR.Length - sR.Position);
+				        long ch_end = sR.Position + ch_len;
 
 						switch(ch_type)
 						{
@@ -344,6 +345,10 @@ public class Flick
 								sR.Seek(ch_len, SeekOrigin.Current);
 								break;
 						}
+
+						// the next chunk starts where this one's size says, whatever of it was read,
+						// such as a colour chunk's later packets or pad byte
+						sR.Seek(ch_end, SeekOrigin.Begin);
 					}
 
 					if (got_frame)

@@ -206,10 +206,10 @@ public class ViewerTests
         Assert.Equal(new[] { 0xFC0000, 0x0000FC, 0x0000FC, 0x0000FC }, Row(f[1], 1, 0, 1, 2, 3));
         Assert.Equal("FLI (0xAF11)", p.v.info_comp);
 
-        // FLC: 256-level colours and raw pixels, twice.
+        // FLC: 256-level colours, in a chunk that ends with a pad byte, and raw pixels, twice.
         p = new Viewer();
         f = p.Play(Save("a.flc", Flic(0xAF12, 20,
-            FlicFrame(FlicChunk(4, LE(1, 2), 0, 2, 255, 0, 0, 0, 255, 0), FlicChunk(16, 0, 1, 0, 1, 1, 1, 0, 0)),
+            FlicFrame(FlicChunk(4, LE(1, 2), 0, 2, 255, 0, 0, 0, 255, 0, 0), FlicChunk(16, 0, 1, 0, 1, 1, 1, 0, 0)),
             FlicFrame(FlicChunk(16, 1, 1, 1, 1, 0, 0, 0, 1)))));
         Assert.Equal(2, f.Count);
         Assert.Equal(new[] { Red, Green, Green, Red }, Row(f[0], 0, 0, 1).Concat(Row(f[0], 1, 1, 2)));
