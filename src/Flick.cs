@@ -64,8 +64,7 @@ public class Flick
 			{
 				Console.WriteLine("Old FLI file");
 				frame.info_comp = "FLI (0xAF11)";
-				int fps = byte_swap(data[0x10],data[0x11]);
-				Console.WriteLine("FPS: " + fps);
+				Console.WriteLine("FPS: " + speed);
 				bmhd_fps = speed > 0 ? 70/speed : 0;
 			    got = true;
 			}
@@ -342,7 +341,6 @@ public class Flick
 
 							default:
 								Console.WriteLine(ch_type + ". Unknown Chunk [" + ch_size +"]");
-								sR.Seek(ch_len, SeekOrigin.Current);
 								break;
 						}
 
