@@ -130,6 +130,13 @@ static class Make
         Assert.True(done());
     }
 
+    /// <summary>Pumps messages for ms milliseconds.</summary>
+    public static void Pump(int ms)
+    {
+        DateTime end = DateTime.Now.AddMilliseconds(ms);
+        Until(() => DateTime.Now > end, true);
+    }
+
     /// <summary>Runs press, closes the message box it shows, and returns the box's text or null.</summary>
     public static string MessageOf(Action press)
     {

@@ -305,11 +305,9 @@ public class ViewerTests
         Assert.True(p.v.open_media(Runs("long.cvc", 40, i => i % 2 * 0xFF)));
         Make.Until(() => p.frames.Count > 0, true);
         p.Menu("Pause");
-        DateTime end = DateTime.Now.AddMilliseconds(100);
-        Make.Until(() => DateTime.Now > end, true);
+        Pump(100);
         int held = p.frames.Count;
-        end = DateTime.Now.AddMilliseconds(300);
-        Make.Until(() => DateTime.Now > end, true);
+        Pump(300);
         Assert.Equal(held, p.frames.Count);
         p.Menu("Pause");
         Make.Until(() => p.frames.Count > held, true);
@@ -342,8 +340,7 @@ public class ViewerTests
         Make.Until(() => Rgb(p.v.pictureBox.Image, 0, 0) == Black, true);
         Thread.Sleep(120);
         drop(Save("white.pic", Cat(0, 0, 4, 1, 0, 0, 0, 0, 0)));
-        DateTime end = DateTime.Now.AddMilliseconds(200);
-        Make.Until(() => DateTime.Now > end, true);
+        Pump(200);
         Assert.Equal(White, Rgb(p.v.pictureBox.Image, 0, 0));
     }
 
