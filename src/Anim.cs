@@ -28,15 +28,15 @@ public class Anim
         int r = 0, g = 0, b = 0;
         int bit_8, bit_7, bit_6, bit_5, bit_4, bit_3, bit_2, bit_1;
         int count, x;
-        int[] pl, pls, plss;
-        pl = new int[8];
-        pls = new int[8];
-        plss = new int[8];
+        int[] vals, valsL, valsU;
+        vals = new int[8];
+        valsL = new int[8];
+        valsU = new int[8];
 
         int wn = needed(width);
         int bw = byte_width(width);
 
-        int pc, pc1, pc2;
+        int lastR, lastG, lastB;
 
         for (int line = 0; line < height; line++)
         {
@@ -44,14 +44,14 @@ public class Anim
             count = 0;
             // The held HAM colour restarts at black on every line, so modify codes at the left
             // edge build on zero and never on the previous line.
-            pc = 0; pc1 = 0; pc2 = 0;
+            lastR = 0; lastG = 0; lastB = 0;
 
             for (int word = 0; word < wn; word++)
             {
 
-                for (int m = 0; m < pl.Length; m++) { pl[m] = 0; }
-                for (int m = 0; m < pls.Length; m++) { pls[m] = 0; }
-                for (int m = 0; m < plss.Length; m++) { plss[m] = 0; }
+                for (int m = 0; m < vals.Length; m++) { vals[m] = 0; }
+                for (int m = 0; m < valsL.Length; m++) { valsL[m] = 0; }
+                for (int m = 0; m < valsU.Length; m++) { valsU[m] = 0; }
                 c = i;
                 // Stops before the last plane row of this byte column would be read past the end.
                 // A truncated picture leaves the rest of rgb as it was.
@@ -71,14 +71,14 @@ public class Anim
                         bit_6 = ((from[c]) & 32) >> 5;
                         bit_7 = ((from[c]) & 64) >> 6;
                         bit_8 = ((from[c]) & 128) >> 7;
-                        pl[0] += bit_8 << z;
-                        pl[1] += bit_7 << z;
-                        pl[2] += bit_6 << z;
-                        pl[3] += bit_5 << z;
-                        pl[4] += bit_4 << z;
-                        pl[5] += bit_3 << z;
-                        pl[6] += bit_2 << z;
-                        pl[7] += bit_1 << z;
+                        vals[0] += bit_8 << z;
+                        vals[1] += bit_7 << z;
+                        vals[2] += bit_6 << z;
+                        vals[3] += bit_5 << z;
+                        vals[4] += bit_4 << z;
+                        vals[5] += bit_3 << z;
+                        vals[6] += bit_2 << z;
+                        vals[7] += bit_1 << z;
                         c += wn;
                     }
                 }
@@ -96,14 +96,14 @@ public class Anim
                         bit_6 = ((from[c]) & 32) >> 5;
                         bit_7 = ((from[c]) & 64) >> 6;
                         bit_8 = ((from[c]) & 128) >> 7;
-                        pl[0] += bit_8 << z;
-                        pl[1] += bit_7 << z;
-                        pl[2] += bit_6 << z;
-                        pl[3] += bit_5 << z;
-                        pl[4] += bit_4 << z;
-                        pl[5] += bit_3 << z;
-                        pl[6] += bit_2 << z;
-                        pl[7] += bit_1 << z;
+                        vals[0] += bit_8 << z;
+                        vals[1] += bit_7 << z;
+                        vals[2] += bit_6 << z;
+                        vals[3] += bit_5 << z;
+                        vals[4] += bit_4 << z;
+                        vals[5] += bit_3 << z;
+                        vals[6] += bit_2 << z;
+                        vals[7] += bit_1 << z;
                         c += wn;
                     }
 
@@ -117,14 +117,14 @@ public class Anim
                         bit_6 = ((from[c]) & 32) >> 5;
                         bit_7 = ((from[c]) & 64) >> 6;
                         bit_8 = ((from[c]) & 128) >> 7;
-                        pls[0] += bit_8 << (z - 8);
-                        pls[1] += bit_7 << (z - 8);
-                        pls[2] += bit_6 << (z - 8);
-                        pls[3] += bit_5 << (z - 8);
-                        pls[4] += bit_4 << (z - 8);
-                        pls[5] += bit_3 << (z - 8);
-                        pls[6] += bit_2 << (z - 8);
-                        pls[7] += bit_1 << (z - 8);
+                        valsL[0] += bit_8 << (z - 8);
+                        valsL[1] += bit_7 << (z - 8);
+                        valsL[2] += bit_6 << (z - 8);
+                        valsL[3] += bit_5 << (z - 8);
+                        valsL[4] += bit_4 << (z - 8);
+                        valsL[5] += bit_3 << (z - 8);
+                        valsL[6] += bit_2 << (z - 8);
+                        valsL[7] += bit_1 << (z - 8);
                         c += wn;
                     }
 
@@ -138,14 +138,14 @@ public class Anim
                         bit_6 = ((from[c]) & 32) >> 5;
                         bit_7 = ((from[c]) & 64) >> 6;
                         bit_8 = ((from[c]) & 128) >> 7;
-                        plss[0] += bit_8 << (z - 16);
-                        plss[1] += bit_7 << (z - 16);
-                        plss[2] += bit_6 << (z - 16);
-                        plss[3] += bit_5 << (z - 16);
-                        plss[4] += bit_4 << (z - 16);
-                        plss[5] += bit_3 << (z - 16);
-                        plss[6] += bit_2 << (z - 16);
-                        plss[7] += bit_1 << (z - 16);
+                        valsU[0] += bit_8 << (z - 16);
+                        valsU[1] += bit_7 << (z - 16);
+                        valsU[2] += bit_6 << (z - 16);
+                        valsU[3] += bit_5 << (z - 16);
+                        valsU[4] += bit_4 << (z - 16);
+                        valsU[5] += bit_3 << (z - 16);
+                        valsU[6] += bit_2 << (z - 16);
+                        valsU[7] += bit_1 << (z - 16);
                         c += wn;
                     }
                 }
@@ -158,9 +158,9 @@ public class Anim
 
                         // The palette lookup comes first, so HAM code 0 (top bits clear) keeps the
                         // palette colour and also becomes the new held colour.
-                        r = my_rgb_r[pl[pixel]];
-                        g = my_rgb_g[pl[pixel]];
-                        b = my_rgb_b[pl[pixel]];
+                        r = my_rgb_r[vals[pixel]];
+                        g = my_rgb_g[vals[pixel]];
+                        b = my_rgb_b[vals[pixel]];
 
                         if (HAM)
                         {
@@ -174,25 +174,25 @@ public class Anim
                                 // 160 while green and blue keep the held values.
                                 case 6:
 
-                                    if ((pl[pixel] & 48) == 32)
+                                    if ((vals[pixel] & 48) == 32)
                                     {
-                                        r = (pl[pixel] & 15) << 4;
-                                        g = pc1;
-                                        b = pc2;
+                                        r = (vals[pixel] & 15) << 4;
+                                        g = lastG;
+                                        b = lastB;
                                     }
 
-                                    if ((pl[pixel] & 48) == 48)
+                                    if ((vals[pixel] & 48) == 48)
                                     {
-                                        r = pc;
-                                        g = (pl[pixel] & 15) << 4;
-                                        b = pc2;
+                                        r = lastR;
+                                        g = (vals[pixel] & 15) << 4;
+                                        b = lastB;
                                     }
 
-                                    if ((pl[pixel] & 48) == 16)
+                                    if ((vals[pixel] & 48) == 16)
                                     {
-                                        r = pc;
-                                        g = pc1;
-                                        b = (pl[pixel] & 15) << 4;
+                                        r = lastR;
+                                        g = lastG;
+                                        b = (vals[pixel] & 15) << 4;
                                     }
 
                                     break;
@@ -202,25 +202,25 @@ public class Anim
                                 // 2, so 63 gives 252.
                                 case 8:
 
-                                    if ((pl[pixel] & 192) == 128)
+                                    if ((vals[pixel] & 192) == 128)
                                     {
-                                        r = (pl[pixel] & 63) << 2;
-                                        g = pc1;
-                                        b = pc2;
+                                        r = (vals[pixel] & 63) << 2;
+                                        g = lastG;
+                                        b = lastB;
                                     }
 
-                                    if ((pl[pixel] & 192) == 192)
+                                    if ((vals[pixel] & 192) == 192)
                                     {
-                                        r = pc;
-                                        g = (pl[pixel] & 63) << 2;
-                                        b = pc2;
+                                        r = lastR;
+                                        g = (vals[pixel] & 63) << 2;
+                                        b = lastB;
                                     }
 
-                                    if ((pl[pixel] & 192) == 64)
+                                    if ((vals[pixel] & 192) == 64)
                                     {
-                                        r = pc;
-                                        g = pc1;
-                                        b = (pl[pixel] & 63) << 2;
+                                        r = lastR;
+                                        g = lastG;
+                                        b = (vals[pixel] & 63) << 2;
                                     }
 
                                     break;
@@ -228,17 +228,17 @@ public class Anim
 
                             // Every pixel, whatever its mode, becomes the colour the next pixel
                             // modifies.
-                            pc = r;
-                            pc1 = g;
-                            pc2 = b;
+                            lastR = r;
+                            lastG = g;
+                            lastB = b;
                         }
 
                     }
                     else
                     {
-                        r = pl[pixel];
-                        g = pls[pixel];
-                        b = plss[pixel];
+                        r = vals[pixel];
+                        g = valsL[pixel];
+                        b = valsU[pixel];
                     }
 
                     x = line * width + count;
@@ -299,16 +299,14 @@ public class Anim
     /// </summary>
     int swp(byte a, byte b, byte c, byte d)
     {
-        int v0 = a, v1 = b, v2 = c, v3 = d;
-        return v0 + (v1 << 8) + (v2 << 16) + (v3 << 24);
+        return a + (b << 8) + (c << 16) + (d << 24);
     }
     /// <summary>
     /// Same as swp for two bytes: a is low and b is high.
     /// </summary>
     int byte_swap(byte a, byte b)
     {
-        int v0 = a, v1 = b;
-        return v0 + (v1 << 8);
+        return a + (b << 8);
     }
     /// <summary>
     /// Caps a chunk length at the bytes left in the stream, so a bad size cannot allocate more than
@@ -345,23 +343,18 @@ public class Anim
             using (Stream st = File.OpenRead(fn))
             {
                 // The first 12 bytes are the outer FORM id, its size and its type, skipped here.
-                byte[] ch1n = new byte[12], chport = new byte[8], chbmhdb = new byte[20];
-                st.Read(ch1n, 0, ch1n.Length);
+                byte[] b_form = new byte[12], b_chead = new byte[8], b_bhead = new byte[20];
+                st.Read(b_form, 0, b_form.Length);
                 string id;
-                int nbrsize;
+                int ch_size;
                 int compression = 0, mask = 0, planes = 0, bytes_pic = 0;
-                bool register_read = false;
+                bool bmhd_read = false;
                 while (true)
                 {
                     // A short read means the end of the file without a BMHD, so ret stays false.
-                    if (st.Read(chport, 0, chport.Length) < chport.Length) { break; }
-                    id = (
-
-                    char)chport[0] + "" + (
-                    char)chport[1] + "" + (
-                    char)chport[2] + "" + (
-                    char)chport[3];
-                    nbrsize = swp(chport[7], chport[6], chport[5], chport[4]);
+                    if (st.Read(b_chead, 0, b_chead.Length) < b_chead.Length) { break; }
+                    id = (char)b_chead[0] + "" + (char)b_chead[1] + "" + (char)b_chead[2] + "" + (char)b_chead[3];
+                    ch_size = swp(b_chead[7], b_chead[6], b_chead[5], b_chead[4]);
 
                     switch (id)
                     {
@@ -371,24 +364,23 @@ public class Anim
                             Console.WriteLine("- Init --------------");
                             Console.WriteLine("Loading Frame");
                             Console.WriteLine("-> ID  : {0}", id);
-                            Console.WriteLine("-> Size  : {0}", nbrsize);
+                            Console.WriteLine("-> Size  : {0}", ch_size);
                             // Skips only the 4-byte form type and leaves the form body to be read
                             // as chunks.
-                            byte[] chfm = new byte[4];
-                            st.Read(chfm, 0, chfm.Length);
+                            byte[] b_type = new byte[4];
+                            st.Read(b_type, 0, b_type.Length);
                             break;
 
                         case "BMHD":
 
-                            st.Read(chbmhdb, 0, chbmhdb.Length);
-                            bmhd_w = byte_swap(chbmhdb[1], chbmhdb[0]);
-                            bmhd_h = byte_swap(chbmhdb[3], chbmhdb[2]);
-                            planes = (chbmhdb[8]);
-                            compression = (chbmhdb[10]);
-                            int ln = needed(bmhd_w);
-                            bytes_pic = ln * bmhd_h * planes;
+                            st.Read(b_bhead, 0, b_bhead.Length);
+                            bmhd_w = byte_swap(b_bhead[1], b_bhead[0]);
+                            bmhd_h = byte_swap(b_bhead[3], b_bhead[2]);
+                            planes = b_bhead[8];
+                            compression = b_bhead[10];
+                            bytes_pic = needed(bmhd_w) * bmhd_h * planes;
                             Console.WriteLine("Loading Bitmap Header");
-                            Console.WriteLine("-> Size  : {0}", nbrsize);
+                            Console.WriteLine("-> Size  : {0}", ch_size);
                             Console.WriteLine("-> Dimensions  : {0} x {1} x {2}", bmhd_w, bmhd_h, planes);
                             Console.WriteLine("-> Compression  : {0}", compression);
                             if (compression == 0) { bmhd_comp_txt = "Uncompressed"; }
@@ -396,22 +388,22 @@ public class Anim
                             Console.WriteLine("-> Pic Bytes  : {0}", bytes_pic);
                             bmhd_d = planes;
                             ret = valid_header(bmhd_w, bmhd_h, planes);
-                            register_read = true;
+                            bmhd_read = true;
                             break;
 
                         default:
 
                             Console.WriteLine("Skipping Chunk! {0}", id);
-                            byte[] skip_bytes = new byte[chunk_size(nbrsize, st)];
+                            byte[] skip_bytes = new byte[chunk_size(ch_size, st)];
                             st.Read(skip_bytes, 0, skip_bytes.Length);
                             break;
                     }
 
                     // Chunk data is padded to an even length, so an odd-sized chunk is followed
                     // by one pad byte.
-                    if (id != "FORM" && (nbrsize & 1) == 1) { st.ReadByte(); }
+                    if (id != "FORM" && (ch_size & 1) == 1) { st.ReadByte(); }
 
-                    if (register_read) { break; }
+                    if (bmhd_read) { break; }
                 }
             }
         }
@@ -435,17 +427,16 @@ public class Anim
                 my_rgb_r = new int[256];
                 my_rgb_g = new int[256];
                 my_rgb_b = new int[256];
-                bool hb = false;
-                byte[] ch1n = new byte[12], chport = new byte[8], chbmhdb = new byte[20];
-                st.Read(ch1n, 0, ch1n.Length);
+                bool extraHalfBrite = false;
+                byte[] b_form = new byte[12], b_chead = new byte[8], b_bhead = new byte[20];
+                st.Read(b_form, 0, b_form.Length);
                 // Size of the outer FORM, used only to decide when to stop after a frame.
-                int finalsize = swp(ch1n[7], ch1n[6], ch1n[5], ch1n[4]);
+                int finalsize = swp(b_form[7], b_form[6], b_form[5], b_form[4]);
                 // Grows only when a nested FORM is met, by its size plus its 8-byte chunk header.
                 int bytes_pos = 4;
                 int compression = 0, mask = 0, planes = 0, bytes_pic = 0;
-                int a;
 
-                var frame = new Bitmap(1, 1);
+                var bmp = new Bitmap(1, 1);
                 var rect = new System.Drawing.Rectangle(0, 0, 1, 1);
                 int fc = -1;
                 int odd = 0;
@@ -457,30 +448,29 @@ public class Anim
                     fc++;
                     bool page_done = false;
                     string id;
-                    int nbrsize;
-                    byte[] is_odd;
+                    int ch_size;
 
                     while (true)
                     {
 
                         // A short read marks the end of the file. Setting abort_play skips drawing
                         // a half-read frame.
-                        if (st.Read(chport, 0, chport.Length) < chport.Length)
+                        if (st.Read(b_chead, 0, b_chead.Length) < b_chead.Length)
                         {
                             abort_play = true;
                             break;
                         }
-                        id = ((char)chport[0]) + "" + ((char)chport[1]) + "" + ((char)chport[2]) + "" + ((char)chport[3]);
-                        nbrsize = swp(chport[7], chport[6], chport[5], chport[4]);
+                        id = ((char)b_chead[0]) + "" + ((char)b_chead[1]) + "" + ((char)b_chead[2]) + "" + ((char)b_chead[3]);
+                        ch_size = swp(b_chead[7], b_chead[6], b_chead[5], b_chead[4]);
 
                         switch (id)
                         {
 
                             case "FORM":
 
-                                byte[] chfm = new byte[4];
-                                st.Read(chfm, 0, chfm.Length);
-                                bytes_pos += nbrsize + 8;
+                                byte[] b_type = new byte[4];
+                                st.Read(b_type, 0, b_type.Length);
+                                bytes_pos += ch_size + 8;
                                 break;
 
                             case "ANHD":
@@ -488,11 +478,11 @@ public class Anim
                                 // Reads a fixed 40 bytes whatever the chunk size says.
                                 byte[] anhd = new byte[40];
                                 st.Read(anhd, 0, anhd.Length);
-                                int fu1 = (anhd[0]);
+                                int operation = anhd[0];
                                 // Bytes 14-17 hold reltime, big-endian in 1/60 s, so the frame
                                 // rate is 60 / reltime.
-                                int play_speed = swp(anhd[17], anhd[16], anhd[15], anhd[14]);
-                                bmhd_fps = play_speed > 0 ? 60 / play_speed : 0;
+                                int reltime = swp(anhd[17], anhd[16], anhd[15], anhd[14]);
+                                bmhd_fps = reltime > 0 ? 60 / reltime : 0;
                                 // Keeps the rate at least 1, so the 1000 / bmhd_fps sleep below
                                 // never divides by zero.
                                 if (bmhd_fps < 1) { bmhd_fps = 1; }
@@ -500,7 +490,7 @@ public class Anim
 
                             case "DLTA":
 
-                                byte[] delta = new byte[chunk_size(nbrsize, st)];
+                                byte[] delta = new byte[chunk_size(ch_size, st)];
                                 st.Read(delta, 0, delta.Length);
                                 // odd selects the buffer that was not shown last, which is the one
                                 // this delta was made against.
@@ -524,13 +514,13 @@ public class Anim
 
                             case "BMHD":
 
-                                st.Read(chbmhdb, 0, chbmhdb.Length);
-                                bmhd_w = byte_swap(chbmhdb[1], chbmhdb[0]);
-                                bmhd_h = byte_swap(chbmhdb[3], chbmhdb[2]);
-                                planes = (chbmhdb[8]);
-                                compression = (chbmhdb[10]);
+                                st.Read(b_bhead, 0, b_bhead.Length);
+                                bmhd_w = byte_swap(b_bhead[1], b_bhead[0]);
+                                bmhd_h = byte_swap(b_bhead[3], b_bhead[2]);
+                                planes = b_bhead[8];
+                                compression = b_bhead[10];
                                 // Masking 1 stores a mask plane after the bit planes of each line.
-                                mask = chbmhdb[9] == 1 ? 1 : 0;
+                                mask = b_bhead[9] == 1 ? 1 : 0;
                                 // A bad header stops playback at once, before any buffer is sized
                                 // from it.
                                 if (!valid_header(bmhd_w, bmhd_h, planes))
@@ -544,12 +534,11 @@ public class Anim
                                 // chunk loop ends playback.
                                 rgb = new int[bmhd_w * bmhd_h];
                                 frame.Dispose();
-                                frame = new Bitmap(bmhd_w, bmhd_h);
-                                rect = new System.Drawing.Rectangle(0, 0, frame.Width, frame.Height);
-                                a = needed(bmhd_w);
-                                bytes_pic = a * bmhd_h * (planes + mask);
+                                bmp = new Bitmap(bmhd_w, bmhd_h);
+                                rect = new System.Drawing.Rectangle(0, 0, bmp.Width, bmp.Height);
+                                bytes_pic = needed(bmhd_w) * bmhd_h * (planes + mask);
                                 Console.WriteLine("Loading Bitmap Header");
-                                Console.WriteLine("--> Size  : {0}", nbrsize);
+                                Console.WriteLine("--> Size  : {0}", ch_size);
                                 Console.WriteLine("--> Dimensions  : {0} x {1} x {2}", bmhd_w, bmhd_h, planes);
                                 Console.WriteLine("--> Compression  : {0}", compression);
                                 if (compression == 0) { bmhd_comp_txt = "Uncompressed"; }
@@ -563,12 +552,12 @@ public class Anim
                             case "BODY":
 
                                 Console.WriteLine("Loading BODY");
-                                Console.WriteLine("--> Size  : {0}", nbrsize);
-                                byte[] frame_type = new byte[chunk_size(nbrsize, st)];
-                                st.Read(frame_type, 0, frame_type.Length);
+                                Console.WriteLine("--> Size  : {0}", ch_size);
+                                byte[] body = new byte[chunk_size(ch_size, st)];
+                                st.Read(body, 0, body.Length);
                                 // Both buffers start from the same full picture, so the first
                                 // deltas for each have a base.
-                                if (decode_body(frame_type, one, compression))
+                                if (decode_body(body, one, compression))
                                 {
                                     Array.Copy(one, two, one.Length);
                                 }
@@ -578,7 +567,7 @@ public class Anim
                             case "CAMG":
 
                                 Console.WriteLine("Loading CAMG");
-                                Console.WriteLine("--> Size  : {0}", nbrsize);
+                                Console.WriteLine("--> Size  : {0}", ch_size);
                                 byte[] camg = new byte[4];
                                 st.Read(camg, 0, camg.Length);
 
@@ -589,7 +578,7 @@ public class Anim
                                 if ((camg_value & 128) == 128)
                                 {
                                     Console.WriteLine("--> Extra Half Bright");
-                                    hb = true;
+                                    extraHalfBrite = true;
                                     // A CMAP read before this has only the full-bright colours,
                                     // so the half-bright entries are made from them here.
                                     for (int h = 0; h < 32; h++)
@@ -611,40 +600,40 @@ public class Anim
                             case "CMAP":
 
                                 Console.WriteLine("Loading Colour Map");
-                                Console.WriteLine("--> Size  : {0}", nbrsize);
+                                Console.WriteLine("--> Size  : {0}", ch_size);
 
                                 // At most 256 entries are taken. A trailing partial triple is
                                 // ignored.
-                                int colours = Math.Min(nbrsize / 3, my_rgb_r.Length);
+                                int colours = Math.Min(ch_size / 3, my_rgb_r.Length);
 
                                 Console.WriteLine("--> Colours  : {0}", colours);
-                                byte[] r_g_b = new byte[chunk_size(nbrsize, st)];
-                                st.Read(r_g_b, 0, r_g_b.Length);
+                                byte[] cmap = new byte[chunk_size(ch_size, st)];
+                                st.Read(cmap, 0, cmap.Length);
 
                                 int m = 0, n = 0;
 
-                                while (n < colours && m + 2 < r_g_b.Length)
+                                while (n < colours && m + 2 < cmap.Length)
                                 {
-                                    my_rgb_r[n] = r_g_b[m];
-                                    my_rgb_g[n] = r_g_b[m + 1];
-                                    my_rgb_b[n] = r_g_b[m + 2];
+                                    my_rgb_r[n] = cmap[m];
+                                    my_rgb_g[n] = cmap[m + 1];
+                                    my_rgb_b[n] = cmap[m + 2];
                                     m += 3;
                                     n++;
                                 }
 
                                 // Half-bright entries 32 and up are the first palette entries at
                                 // half intensity. When CAMG comes after CMAP, its case makes them.
-                                if (hb)
+                                if (extraHalfBrite)
                                 {
                                     m = 0;
                                     n = 0;
                                     // Stops at index 255, so no more than 224 half-bright entries
                                     // are written.
-                                    while (n < colours && 32 + n < my_rgb_r.Length && m + 2 < r_g_b.Length)
+                                    while (n < colours && 32 + n < my_rgb_r.Length && m + 2 < cmap.Length)
                                     {
-                                        my_rgb_r[32 + n] = r_g_b[m] >> 1;
-                                        my_rgb_g[32 + n] = r_g_b[m + 1] >> 1;
-                                        my_rgb_b[32 + n] = r_g_b[m + 2] >> 1;
+                                        my_rgb_r[32 + n] = cmap[m] >> 1;
+                                        my_rgb_g[32 + n] = cmap[m + 1] >> 1;
+                                        my_rgb_b[32 + n] = cmap[m + 2] >> 1;
                                         m += 3;
                                         n++;
                                     }
@@ -654,18 +643,14 @@ public class Anim
                             default:
 
                                 Console.WriteLine("Unknown Chunk! {0}", id);
-                                byte[] ignore_block = new byte[chunk_size(nbrsize, st)];
+                                byte[] ignore_block = new byte[chunk_size(ch_size, st)];
                                 st.Read(ignore_block, 0, ignore_block.Length);
                                 break;
                         }
 
                         // Chunk data is padded to an even length, so an odd-sized chunk is
                         // followed by one pad byte.
-                        if (id != "FORM" && (nbrsize & 1) == 1)
-                        {
-                            is_odd = new byte[1];
-                            st.Read(is_odd, 0, is_odd.Length);
-                        }
+                        if (id != "FORM" && (ch_size & 1) == 1) { st.ReadByte(); }
 
                         if (page_done) { break; }
                     }
@@ -684,31 +669,31 @@ public class Anim
 
                     // Toggled after drawing, so the next DLTA goes to the other buffer.
                     odd = 1 - odd;
-                    BitmapData data = frame.LockBits(rect, ImageLockMode.ReadWrite, frame.PixelFormat);
+                    BitmapData data = bmp.LockBits(rect, ImageLockMode.ReadWrite, bmp.PixelFormat);
                     var ptr = data.Scan0;
                     // Copies whole 32-bit pixels straight into the bitmap. This relies on the
                     // stride being exactly width*4, which holds for the default 32bpp ARGB Bitmap.
                     Marshal.Copy(rgb, 0, ptr, rgb.Length);
-                    frame.UnlockBits(data);
-                    this.frame.show_frame(frame);
+                    bmp.UnlockBits(data);
+                    frame.show_frame(bmp);
                     // Sleeps at least once per frame. While paused it keeps sleeping, and a stop
                     // request ends the wait.
                     do
                     {
                         System.Threading.Thread.Sleep(1000 / bmhd_fps);
 
-                        if (this.frame.stop_playback)
+                        if (frame.stop_playback)
                         {
                             Console.WriteLine("Stopping IFF ANIM Playback...");
                             break;
                         }
-                    } while (this.frame.pause_playback);
+                    } while (frame.pause_playback);
 
                     if (bytes_pos >= finalsize) { break; }
-                    if (this.frame.stop_playback) { break; }
+                    if (frame.stop_playback) { break; }
                 }
                 // The frames shown are copies, so the worker's own bitmap is released here.
-                frame.Dispose();
+                bmp.Dispose();
             }
 
         }
@@ -749,8 +734,7 @@ public class Anim
         // decode
         if (method == 5)
         {
-            int 
-            l = 0;
+            int l = 0;
             int[] poff = new int[16];
             // The delta starts with 16 big-endian offsets, one per plane. Missing entries stay 0.
             for (int i = 0; i < poff.Length && l + 3 < data.Length; i++) { poff[i] += swp(data[l + 3], data[l + 2], data[l + 1], data[l]); l += 4; }
@@ -759,7 +743,7 @@ public class Anim
             {
 
                 l = poff[i];
-                int acc = 0;
+                int column = 0;
                 // An offset of 0 means this plane is unchanged.
                 if (l == 0) { continue; }
                 if (l < 0 || l >= data.Length) { break; }
@@ -770,8 +754,8 @@ public class Anim
                     // Each column starts with an op count. A count of 0 leaves the column
                     // unchanged.
                     num_code = (data[l++]);
-                    // Every column starts at the top of its plane; acc is the column index.
-                    pcnt = i * plwidth + acc;
+                    // Every column starts at the top of its plane.
+                    pcnt = i * plwidth + column;
                     if (num_code != 0)
                     {
                         for (int j = 0; j < num_code && l < data.Length; j++)
@@ -785,8 +769,8 @@ public class Anim
                                     l = data.Length;
                                     break;
                                 }
-                                int op = (data[l + 1]);
-                                for (int a = 0; a < op; a++)
+                                int run = data[l + 1];
+                                for (int a = 0; a < run; a++)
                                 {
                                     if (pcnt < buff.Length) { buff[pcnt] = (data[l + 2]); }
                                     // Stepping by line moves one row down within the same column.
@@ -800,9 +784,9 @@ public class Anim
                                 // each written one row further down.
                                 if ((data[l] & 128) == 128)
                                 {
-                                    int opn = (data[l] & 127);
+                                    int literals = data[l] & 127;
                                     l++;
-                                    for (int a = 0; a < opn && l < data.Length; a++)
+                                    for (int a = 0; a < literals && l < data.Length; a++)
                                     {
                                         if (pcnt < buff.Length) { buff[pcnt] = (data[l]); }
                                         l++;
@@ -812,15 +796,15 @@ public class Anim
                                 else
                                 {
                                     // Any other op skips that many rows of the column.
-                                    int dck = (data[l++]);
-                                    pcnt += (line * dck);
+                                    int skip = data[l++];
+                                    pcnt += (line * skip);
                                 }
                             }
                         }
                     }
-                    acc++;
+                    column++;
                     // Each plane has exactly `line` column streams, read one after another.
-                    if (acc == line) { break; }
+                    if (column == line) { break; }
                 }
             }
             ret = true;
@@ -850,10 +834,10 @@ public class Anim
     /// Output past the end of iff_data is dropped, while input is still consumed. Returns false for
     /// any other method.
     /// </summary>
-    bool decode_body(byte[] frame, byte[] iff_data, int method)
+    bool decode_body(byte[] body, byte[] iff_data, int method)
     {
         bool ok = false;
-        int frame_size = frame.Length;
+        int body_size = body.Length;
 
         switch (method)
         {
@@ -861,64 +845,64 @@ public class Anim
             case 0:
 
                 Console.WriteLine("Not compressed!");
-                Array.Copy(frame, iff_data, Math.Min(frame.Length, iff_data.Length));
+                Array.Copy(body, iff_data, Math.Min(body.Length, iff_data.Length));
                 ok = true;
                 break;
 
             case 1:
 
                 Console.WriteLine("Decompressing!");
-                int f_p = 0;
-                int itr = 0;
+                int in_p = 0;
+                int out_p = 0;
 
-                while (f_p < frame_size)
+                while (in_p < body_size)
                 {
 
-                    int p = frame[f_p];
-                    f_p++;
+                    int p = body[in_p];
+                    in_p++;
 
-                    if (f_p < frame_size)
+                    if (in_p < body_size)
                     {
                         // 0-127: the next p+1 bytes are copied as they are. Example: 2 copies
                         // three bytes.
                         if (p <= 127)
                         {
-                            for (int j = 0; j < (byte)(p + 1) && f_p < frame_size; j++)
+                            for (int j = 0; j < p + 1 && in_p < body_size; j++)
                             {
-                                if (itr < iff_data.Length) { iff_data[itr] = frame[f_p]; }
-                                f_p++;
-                                itr++;
+                                if (out_p < iff_data.Length) { iff_data[out_p] = body[in_p]; }
+                                in_p++;
+                                out_p++;
                             }
                         }
 
                         // 128 is a no-op.
                         if (p == 128)
                         {
-                            Console.WriteLine("No-op byte found! {0} / {1}", f_p, frame_size);
+                            Console.WriteLine("No-op byte found! {0} / {1}", in_p, body_size);
                         }
 
                         // 129-255: the next byte is repeated 257-p times (255-p+2). Example: 254
                         // gives 3 copies and 129 gives 128.
                         if (p > 128)
                         {
-                            byte v = frame[f_p];
-                            f_p++;
-                            for (int j = 0; j < (byte)(255 - p + 2); j++)
+                            byte v = body[in_p];
+                            in_p++;
+                            for (int j = 0; j < 255 - p + 2; j++)
                             {
-                                if (itr < iff_data.Length) { iff_data[itr] = v; }
-                                itr++;
+                                if (out_p < iff_data.Length) { iff_data[out_p] = v; }
+                                out_p++;
                             }
                         }
                     }
                     else
                     {
-                        Console.WriteLine("Exit due to size {0} / {1}", f_p, frame_size);
+                        Console.WriteLine("Exit due to size {0} / {1}", in_p, body_size);
                         break;
                     }
                     // Ends once the input is used up, even in the middle of a frame.
-                    if (!(f_p < frame_size)) { break; }
+                    if (!(in_p < body_size)) { break; }
                 }
-                Console.WriteLine("Uncompressed bytes {0} should be near ", itr);
+                Console.WriteLine("Uncompressed bytes {0} should be near ", out_p);
                 ok = true;
                 break;
 
