@@ -16,7 +16,7 @@ public class Intro : Form
     Random r = new Random();
 	public Intro()
     {
-        Text = "Welcome to Cybiko Viewer";
+        Text = "Welcome to " + View.prog_name;
 
         ClientSize = new Size(480,335);
         Font f1 = new Font("Arial",14,FontStyle.Bold);
@@ -29,7 +29,7 @@ public class Intro : Form
 
         // The handler reads adbutton, which is only assigned near the end of the constructor, so a
         // size change before that point would dereference null.
-        SizeChanged += Form1_SizeChanged;
+        SizeChanged += Intro_SizeChanged;
 
         Label title1 = new Label();
         title1.Width = this.ClientRectangle.Width;
@@ -71,7 +71,7 @@ public class Intro : Form
 
         Button b = new Button();
         b.Name = "quatatra";
-        b.Text = "https://quatatra.example";
+        b.Text = View.prog_url;
         b.Font = f2;
         b.AutoSize = true;
         b.Top = text2.Top + text2.Height;
@@ -107,9 +107,9 @@ public class Intro : Form
         text4.Width = this.ClientRectangle.Width - 20;
         text4.MaximumSize = new Size(this.ClientRectangle.Width - 20,0);
         text4.AutoSize = true;
-        // r.Next(3) yields 0, 1 or 2, one index shared by pics, url and the text switch below;
-        // adding a sponsor means extending all three and raising this bound together.
-        adnum = r.Next(3);
+        // r.Next(pics.Length) yields 0, 1 or 2, one index shared by pics, url and the text switch
+        // below; adding a sponsor means extending all three together.
+        adnum = r.Next(pics.Length);
         switch(adnum)
         {
             case 0:
@@ -135,15 +135,15 @@ public class Intro : Form
         // Resource names must match the entries in pics exactly; if none matches, res is null and
         // the Bitmap constructor throws, so the dialog never opens.
         System.IO.Stream res = asm.GetManifestResourceStream(pics[adnum]);
-        Bitmap f3 = new Bitmap(res);
+        Bitmap banner = new Bitmap(res);
 
         adbutton = new Button();
         // The click handler dispatches on Name, so this must stay "playasia" whatever sponsor was
         // drawn; the URL comes from url[adnum], not from the name.
         adbutton.Name = "playasia";
-        adbutton.BackgroundImage = f3;
-        adbutton.Width = f3.Width;
-        adbutton.Height = f3.Height;
+        adbutton.BackgroundImage = banner;
+        adbutton.Width = banner.Width;
+        adbutton.Height = banner.Height;
         // Centers the banner horizontally, e.g. a 300 wide image gives (480 - 300) / 2 = 90.
         adbutton.Left = (ClientSize.Width - adbutton.Width)/2;
         adbutton.Top = text4.Top + text4.Height + 10;
@@ -152,11 +152,11 @@ public class Intro : Form
         this.Controls.Add(adbutton);
         // The height is recomputed from the last control so the dialog fits the banner; this
         // assignment raises SizeChanged, which recenters the button again.
-        ClientSize = new Size(480,adbutton.Top + adbutton.Height + 10);
+        ClientSize = new Size(ClientSize.Width,adbutton.Top + adbutton.Height + 10);
     }
 
 
-    void Form1_SizeChanged(object sender, EventArgs e)
+    void Intro_SizeChanged(object sender, EventArgs e)
     {
         adbutton.Left = (ClientSize.Width - adbutton.Width)/2;
     }
@@ -192,7 +192,7 @@ public class Intro : Form
         switch(b.Name)
         {
             case "quatatra":
-                openwebpage("https://quatatra.example");
+                openwebpage(View.prog_url);
                 break;
             case "playasia":
                 openwebpage(url[adnum]);
