@@ -62,16 +62,16 @@ public class View:Form
 
 	public View(string myfile)
 	{ 
-		Text = "Cybiko Viewer 0.8c (06/10/2024) by quatatra [https://quatatra.example]";
+		Text = prog_name + " " + prog_version + " " + prog_author + " [" + prog_url + "]";
 		
 		
-		FormClosed += new System.Windows.Forms.FormClosedEventHandler(Form1Close);
+		FormClosed += new System.Windows.Forms.FormClosedEventHandler(ViewClose);
 	
-		Resize += new System.EventHandler(Form1Resize);
+		Resize += new System.EventHandler(ViewResize);
 		
 		AllowDrop = true;
-		DragEnter += new DragEventHandler(Form1_DragEnter);
-		DragDrop += new DragEventHandler(Form1_DragDrop);
+		DragEnter += new DragEventHandler(View_DragEnter);
+		DragDrop += new DragEventHandler(View_DragDrop);
 
 		// Fills the startup placeholder with random noise. r.Next(10) returns 0..9 and only 6..9
 		// give black, so about 4 in 10 pixels are black.
@@ -119,19 +119,19 @@ public class View:Form
 
 		openToolStripMenuItem.Name = "openToolStripMenuItem";
 		openToolStripMenuItem.Text = "Open...";
-		openToolStripMenuItem.ShortcutKeys = ((Keys)(Keys.Control | Keys.O));
+		openToolStripMenuItem.ShortcutKeys = Keys.Control | Keys.O;
 	
 		openToolStripMenuItem.Click += actionPerformed;
 			
 		infoToolStripMenuItem.Name = "infoToolStripMenuItem";
 		infoToolStripMenuItem.Text = "Information";
-		infoToolStripMenuItem.ShortcutKeys = ((Keys)(Keys.Control  | Keys.I));
+		infoToolStripMenuItem.ShortcutKeys = Keys.Control | Keys.I;
 	
 		infoToolStripMenuItem.Click += actionPerformed;
 	
 		quitToolStripMenuItem.Name = "quitToolStripMenuItem";
 		quitToolStripMenuItem.Text = "Quit";
-		quitToolStripMenuItem.ShortcutKeys = ((Keys)(Keys.Alt | Keys.F4));
+		quitToolStripMenuItem.ShortcutKeys = Keys.Alt | Keys.F4;
 	
 		quitToolStripMenuItem.Click += actionPerformed;
 			
@@ -143,7 +143,7 @@ public class View:Form
 
 		copyToolStripMenuItem.Name = "copyToolStripMenuItem";
 		copyToolStripMenuItem.Text = "Copy";
-		copyToolStripMenuItem.ShortcutKeys = ((Keys)(Keys.Control | Keys.C));
+		copyToolStripMenuItem.ShortcutKeys = Keys.Control | Keys.C;
 		
 		copyToolStripMenuItem.Click += actionPerformed;			
 		
@@ -264,14 +264,14 @@ public class View:Form
 		}
 	}
 	
-	private void Form1_DragEnter(object sender, DragEventArgs e)
+	private void View_DragEnter(object sender, DragEventArgs e)
 	{
 		// Only file drops get the Copy effect. Anything else keeps the default effect, and the
 		// drop is refused.
 		if (e.Data.GetDataPresent(DataFormats.FileDrop)) e.Effect = DragDropEffects.Copy;
 	}
 	
-	private void Form1_DragDrop(object sender, DragEventArgs e)
+	private void View_DragDrop(object sender, DragEventArgs e)
 	{
 		string[] filenames = (string[])e.Data.GetData(DataFormats.FileDrop);
 		
@@ -291,7 +291,7 @@ public class View:Form
 		}
 	}
 	
-	public void Form1Resize(object sender, EventArgs e)
+	public void ViewResize(object sender, EventArgs e)
 	{
 		pb_centre();
 	}
@@ -315,13 +315,13 @@ public class View:Form
 	public void actionButton(object sender, EventArgs e)
     {
 
-        ToolStripButton tooltip = sender as ToolStripButton;
+        ToolStripButton button = sender as ToolStripButton;
 		
 		// Dispatch uses the Name set in the constructor, not the tooltip text, since the Play
 		// tooltip is overwritten.
-		String btnTxt = tooltip.Name;
+		String btnName = button.Name;
 
-		if(btnTxt == "Open")
+		if(btnName == "Open")
 		{
 			Console.WriteLine("Open...");
 			
@@ -340,7 +340,7 @@ public class View:Form
 			}
 
 		}
-		if(btnTxt == "Play")
+		if(btnName == "Play")
 		{
 			if (backgroundThread != null)
 			{
@@ -367,13 +367,13 @@ public class View:Form
 				}
 			}
 		}
-		if(btnTxt == "Stop")
+		if(btnName == "Stop")
 		{
 			barItem[1].Image = myBitmap[3];
 			stop_playback = true;
 	
 		}
-		if(btnTxt == "Pound")
+		if(btnName == "Pound")
 		{
 			openwebpage("https://www.topcashback.co.uk/ref/quatatra");
 		}
@@ -413,8 +413,7 @@ public class View:Form
 			case "Information":
 				
 			{	
-				string[] s = {info_w + " x " + info_h + " x "+info_d, info_type, info_comp};
-				string t = s[0] + "\n" + s[1] + "\n" + s[2];
+				string t = info_w + " x " + info_h + " x " + info_d + "\n" + info_type + "\n" + info_comp;
 				// The load time and frame line are added only when they are greater than zero.
 				if(info_time > 0)
 				{
@@ -576,7 +575,7 @@ public class View:Form
 		// Only stills measure their load time; an animation must not show the one before it.
 		info_time = 0;
 		
-		Text = full + " - Cybiko Viewer";
+		Text = full + " - " + prog_name;
 
 		// If there is no dot, LastIndexOf returns -1 and Substring(0) yields the whole path. Since
 		// that matches no extension, nothing loads and false is returned.
@@ -906,7 +905,7 @@ public class View:Form
 		barItem[1].Image = myBitmap[3];
 	}
 
-	public void Form1Close(object sender, EventArgs e)
+	public void ViewClose(object sender, EventArgs e)
 	{
 		// Kill any threads left
 		

@@ -321,7 +321,7 @@ public class ViewerTests
     public void DroppingAFileStopsThePlayingAnimation()
     {
         Viewer p = new Viewer();
-        Action<string> drop = file => Call(p.v, "Form1_DragDrop", p.v, new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { file }), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy));
+        Action<string> drop = file => Call(p.v, "View_DragDrop", p.v, new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { file }), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy));
         Assert.True(p.v.open_media(Runs("black.cvc", 40, i => 0xFF)));
         Thread old = p.worker;
         Make.Until(() => p.frames.Count > 0, true);
