@@ -18,30 +18,12 @@ public class Flick
 
     private int swp(byte a, byte b, byte c, byte d)
     {
-        int ia, ib, ic, id;
-
-        ia = (int)a;
-        if (ia < 0) ia += 256;
-        ib = (int)b;
-        if (ib < 0) ib += 256;
-        ic = (int)c;
-        if (ic < 0) ic += 256;
-        id = (int)d;
-        if (id < 0) id += 256;
-
-        return ia + (ib << 8) + (ic << 16) + (id << 24);
+        return a + (b << 8) + (c << 16) + (d << 24);
     }
 
     private int byte_swap(byte a, byte b)
     {
-        int ia, ib;
-
-        ia = (int)a;
-        if (ia < 0) ia += 256;
-        ib = (int)b;
-        if (ib < 0) ib += 256;
-
-        return ia + (ib << 8);
+        return a + (b << 8);
     }
 
 	public bool init(String filename, View parent)
@@ -60,7 +42,7 @@ public class Flick
 			int type = byte_swap(data[4], data[5]);
 			int speed = byte_swap(data[0x10],data[0x11]);
 
-			if (type == 44817)
+			if (type == 0xAF11)
 			{
 				Console.WriteLine("Old FLI file");
 				frame.info_comp = "FLI (0xAF11)";
@@ -69,7 +51,7 @@ public class Flick
 			    got = true;
 			}
 			else
-				if (type == 44818)
+				if (type == 0xAF12)
 				{
 					frame.info_comp = "FLC (0xAF12)";
 					Console.WriteLine("New FLC file");
@@ -123,7 +105,7 @@ public class Flick
 
 				frame.info_w = bmhd_w;
 				frame.info_h = bmhd_h;
-				frame.info_d = (int)depth;
+				frame.info_d = depth;
 				frame.info_type = bmhd_type;
 				frame.info_frames = bmhd_frames;
 				frame.info_fps = bmhd_fps;
@@ -136,8 +118,8 @@ public class Flick
 				// changes are stored into a temporary array to be written into the bitmap at the end of each frame
 
 				int[] rgb = new int[bmhd_w*bmhd_h];
-				Bitmap bagel = new Bitmap(bmhd_w, bmhd_h);
-				Rectangle pRect  = new Rectangle(0, 0, bagel.Width, bagel.Height);
+				Bitmap bmp = new Bitmap(bmhd_w, bmhd_h);
+				Rectangle pRect  = new Rectangle(0, 0, bmp.Width, bmp.Height);
 				int[] CMAP = new int[256];
 
 				for (int f=0; f<bmhd_frames; f++)
@@ -167,7 +149,6 @@ public class Flick
 								int n_cols = b_ncols[3];
 				                if (n_cols==0)
 				                    n_cols=256;
-                				if (n_cols<0) n_cols += 256;
 
 				                b_data = new byte[n_cols*3];
              					sR.Read(b_data, 0,b_data.Length);
@@ -176,11 +157,8 @@ public class Flick
              					for(int c=0; c<n_cols; c++)
                 	     		{
                 					int r = b_data[ptr];
-									if (r<0) r+=256;
                 					int g = b_data[ptr+1];
-									if (g<0) g+=256;
                 					int b = b_data[ptr+2];
-									if (b<0) b+=256;
 
                 			    	ptr += 3;
                 			    	r = r << 2;
@@ -206,12 +184,10 @@ public class Flick
              					for(int yy=y_off; yy<y_off+y_cnt && yy<bmhd_h && p<b_data.Length; yy++)
              					{
              						int rc=0;
-             						int pk = (int)b_data[p++];
-              						if (pk<0) pk+=256;
+             						int pk = b_data[p++];
 									for(int xx=0;xx<pk && p+1<b_data.Length;xx++)
 									{
-   										int sk = (int)b_data[p++];
-              							if (sk<0) sk+=256;
+   										int sk = b_data[p++];
          								rc += sk;
              							int cn = (sbyte)b_data[p++];
 
@@ -222,8 +198,7 @@ public class Flick
 										{
 	                                   		for(int cnp=0;cnp<cn && p<b_data.Length;cnp++)
 	                                        {
-  	                                 			int co = (int)b_data[p++];
-                                				if (co<0) co+=256;
+  	                                 			int co = b_data[p++];
 	                                         	if (rc < bmhd_w)
 	                                         		to[rc,yy] = co;
 	                                            rc++;
@@ -234,8 +209,7 @@ public class Flick
 							       			if (cn<0 && p<b_data.Length)
 							       			{
 					       						cn = -cn;
-  	                                 			int ico = (int)b_data[p++];
-                                				if (ico<0) ico+=256;
+  	                                 			int ico = b_data[p++];
 						       					for(int cnp=0;cnp<cn;cnp++)
 						       					{
 	 	                                         	if (rc < bmhd_w)
@@ -257,7 +231,6 @@ public class Flick
 								int n_cols256 = b_ncols256[3];
 				                if (n_cols256==0)
 				                    n_cols256=256;
-                				if (n_cols256<0) n_cols256 += 256;
 
 				                b_data = new byte[n_cols256*3];
              					sR.Read(b_data, 0,b_data.Length);
@@ -266,11 +239,8 @@ public class Flick
              					for(int c=0; c<n_cols256; c++)
                 	     		{
                 					int r = b_data[ptr256];
-									if (r<0) r+=256;
                 					int g = b_data[ptr256+1];
-									if (g<0) g+=256;
                 					int b = b_data[ptr256+2];
-									if (b<0) b+=256;
 
                 			    	ptr256 += 3;
 
@@ -297,8 +267,7 @@ public class Flick
 										{
 											if (ptr1 >= b_data.Length)
 												break;
-  	                                 		int co = (int)b_data[ptr1++];
-                               				if (co<0) co+=256;
+  	                                 		int co = b_data[ptr1++];
 											for(int cnp=0; cnp<sk && xx<bmhd_w; cnp++)
 											{
 	                                         	to[xx,yy] = co;
@@ -310,8 +279,7 @@ public class Flick
 					       					sk = -sk;
 							       			for(int cnp=0;cnp<sk && ptr1<b_data.Length && xx<bmhd_w;cnp++)
 							       			{
-      	                                 			int co = (int)b_data[ptr1++];
-                                    				if (co<0) co+=256;
+      	                                 			int co = b_data[ptr1++];
 		                                         	to[xx,yy] = co;
 	                                            	xx++;
 							       			}
@@ -330,8 +298,7 @@ public class Flick
                    	     		{
          							for(int xx=0; xx<bmhd_w && ptr2<b_data.Length; xx++)
          							{
-		                   	     	int co = (int)b_data[ptr2];
-                                	if (co<0) co+=256;
+		                   	     	int co = b_data[ptr2];
                    	     			to[xx, yy] = co;
                     						ptr2++;
                    	     			}
@@ -364,12 +331,12 @@ public class Flick
             			}
 
                     	System.Drawing.Imaging.BitmapData bitmapdata;
-                    	bitmapdata = bagel.LockBits(pRect, System.Drawing.Imaging.ImageLockMode.ReadWrite, bagel.PixelFormat);
+                    	bitmapdata = bmp.LockBits(pRect, System.Drawing.Imaging.ImageLockMode.ReadWrite, bmp.PixelFormat);
                     	IntPtr pNative = bitmapdata.Scan0;
                     	Marshal.Copy(rgb, 0, pNative, rgb.Length);
-                    	bagel.UnlockBits(bitmapdata);
+                    	bmp.UnlockBits(bitmapdata);
 
-                    	frame.show_frame(bagel);
+                    	frame.show_frame(bmp);
 					}
 
     				do
@@ -386,7 +353,7 @@ public class Flick
 					    break;
 				}
 				// The frames shown are copies, so the worker's own bitmap is released here.
-				bagel.Dispose();
+				bmp.Dispose();
                 frame.set_play_button();
                 sR.Close();
     			}
