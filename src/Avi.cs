@@ -6,7 +6,7 @@ using System.IO;
 public class Avi {
 	public int		bmhd_w;							// Width
 	public int		bmhd_h;							// Height
-	public int		bmhd_d;							// Data
+	public int		bmhd_d;							// Depth
 	int			bmhd_frames;					// Frames
 	int			bmhd_fps;						// FPS
 	string		bmhd_type = "Microsoft AVI"; 	// Digital medium type
@@ -16,20 +16,12 @@ public class Avi {
 	
 	int swp( byte a, byte b, byte c, byte d ) {
 		
-		int ia, ib, ic, id;
-		
-		ia = a;	ib = b;	ic = c;	id = d;
-		
-		return ( ia + (ib<<8) + (ic<<16) + (id<<24) );
+		return ( a + (b<<8) + (c<<16) + (d<<24) );
 	}
 	
 	int byte_swap( byte a, byte b ) {
 		
-		int ia, ib;
-		
-		ia = a; ib = b;
-		
-		return ( (int) ( ia + (ib<<8) ) );
+		return ( a + (b<<8) );
 	}
 	
 	bool fits( Stream inp, int size ) {
@@ -325,18 +317,18 @@ public class Avi {
 									
 									Console.WriteLine ( "  Format: [" + comp + "]" );
 									
-									int quot, base_val;
+									int scale, rate;
 									
-									quot     = swp( buf56[20], buf56[21], buf56[22], buf56[23] );
-									base_val = swp( buf56[24], buf56[25], buf56[26], buf56[27] );
+									scale = swp( buf56[20], buf56[21], buf56[22], buf56[23] );
+									rate  = swp( buf56[24], buf56[25], buf56[26], buf56[27] );
 									
 									// A rate under 1 fps, or an unset rate or scale, plays at 1 fps
-									bmhd_fps = quot > 0 ? base_val / quot : 0;
+									bmhd_fps = scale > 0 ? rate / scale : 0;
 									if ( bmhd_fps < 1 ) {
 										bmhd_fps = 1;
 									}
 									
-									Console.WriteLine ( "  Rate: " + base_val + " / " + quot
+									Console.WriteLine ( "  Rate: " + rate + " / " + scale
 														+ " [" + bmhd_fps + "]" );
 								}
 								else {
@@ -519,7 +511,7 @@ public class Avi {
 						
 						do {
 							
-							System.Threading.Thread.Sleep ( (int)(1000/bmhd_fps) );
+							System.Threading.Thread.Sleep ( 1000/bmhd_fps );
 							
 							if ( frame.stop_playback ) {
 								Console.WriteLine ( "Stopping AVI Playback..." );

@@ -18,20 +18,12 @@ public class Cvc {
 
 	int swp( byte a, byte b, byte c, byte d ) {
 		
-		int ia, ib, ic, id;
-		
-		ia = a;	ib = b;	ic = c;	id = d;
-		
-		return ( ia + (ib<<8) + (ic<<16) + (id<<24) );
+		return ( a + (b<<8) + (c<<16) + (d<<24) );
 	}
 	
 	int byte_swap( byte a, byte b ) {
 		
-		int ia, ib;
-		
-		ia = a; ib = b;
-		
-		return ( (int) ( ia + (ib<<8) ) );
+		return ( a + (b<<8) );
 	}
 	
 	public bool init( string filename, View parent ) {
@@ -189,7 +181,7 @@ public class Cvc {
 					
 					do {
 						
-						System.Threading.Thread.Sleep ( (int)(1000/bmhd_fps) );
+						System.Threading.Thread.Sleep ( 1000/bmhd_fps );
 						
 						if ( frame.stop_playback ) {
 							

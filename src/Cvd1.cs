@@ -16,21 +16,7 @@ public class Cvd1 {
 	
 	public static int byte_swap( byte a, byte b ) {
 		
-		int ia, ib;
-		
-		ia = a; ib = b;
-		
-		// Unsigned please.. ;o)
-		
-		if ( ia < 0 ) {
-			ia += 256;
-		}
-		
-		if ( ib < 0 ) {
-			ib += 256;
-		}
-		
-		return ( (int) ( ia + (ib<<8) ) );
+		return ( a + (b<<8) );
 	}
 	
 	public void cydraw( byte[] ina ) {

@@ -299,23 +299,12 @@ public class Iff
 
 	private int swp(byte a, byte b, byte c, byte d)
 	{
-		int ia, ib, ic, id;
-
-		ia = (int)a;
-		ib = (int)b;
-		ic = (int)c;
-		id = (int)d;
-		return ia + (ib << 8) + (ic << 16) + (id << 24);
+		return a + (b << 8) + (c << 16) + (d << 24);
 	}
 
 	private int byte_swap(byte a, byte b)
 	{
-		int ia, ib;
-
-		ia = (int)a;
-		ib = (int)b;
-
-		return ia + (ib << 8);
+		return a + (b << 8);
 	}
 
 	/*****************
@@ -344,7 +333,7 @@ public class Iff
 			int width=0, height=0, planes=0;	// used for the "horizontal bits"
 			int padx=0;
 
-			int row_bytes = 0;
+			int bytes_pic = 0;
 			int compress = 0;
 
 			bool extraHalfBrite = false;
@@ -397,9 +386,9 @@ public class Iff
 
 					padx = needed(width);
 
-					// how many bytes we need for the whole row and the image
+					// how many bytes we need for the whole image
 
-					row_bytes = padx * height * (planes + extra_mask);
+					bytes_pic = padx * height * (planes + extra_mask);
 
 					Console.WriteLine("Loading Bitmap Header");
 		        	Console.WriteLine("--> Size  : {0}", chunk_size);
@@ -410,7 +399,7 @@ public class Iff
 		        		bmhd_comp_txt = "Uncompressed";
 
 		        	Console.WriteLine("--> Mask  : {0}", extra_mask);
-		        	Console.WriteLine("--> Pic Bytes  : {0}", row_bytes);
+		        	Console.WriteLine("--> Pic Bytes  : {0}", bytes_pic);
 
 					bmhd_d = planes;
 
@@ -524,7 +513,7 @@ public class Iff
 			if (!pic_data)
 				return got;
 
-			byte[] from = new byte[row_bytes];
+			byte[] from = new byte[bytes_pic];
 
 			switch(compress)
 			{
@@ -550,9 +539,6 @@ public class Iff
 					{
 
 						n = chunk[mp];
-
-						if (n<0)
-							n+=256;
 
 						mp++;
 
@@ -591,7 +577,7 @@ public class Iff
 					   	}
        				}
 
-					Console.WriteLine("Uncompressed bytes {0} should be near {1}", cp, row_bytes);
+					Console.WriteLine("Uncompressed bytes {0} should be near {1}", cp, bytes_pic);
 					got = true;
 					break;
 				default:

@@ -11,11 +11,7 @@ public class Msvc
 
 		public static int bytes_to_int(byte a, byte b)
 		{
-			int p = a;
-			if (p <0) p += 256;
-			int q = b;
-			if (q <0) q += 256;
-			return p + (q << 8);
+			return a + (b << 8);
 		}
 
 		private int gbyte(int col)
@@ -62,9 +58,9 @@ public class Msvc
   			rgb[off+3] = (flag & 0x80) == 0x80 ? colB : colA;
 		}
 
-		private void cram8c4(int[] rgb, int off, byte flag, int cA0, int cA1, int cB0, int cB1, int rowDec)
+		private void cram8c4(int[] rgb, int off, byte flag, int cA0, int cA1, int cB0, int cB1, int rdec)
 		{
-			if (off - rowDec < 0 || off + 3 >= rgb.Length)
+			if (off - rdec < 0 || off + 3 >= rgb.Length)
 				return;
 			int colA0 = gbyte(cA0);
 	  		int colA1 = gbyte(cA1);
@@ -76,7 +72,7 @@ public class Msvc
   			rgb[off+2] = (flag & 0x04) == 0x04 ? colB1 : colA1;
   			rgb[off+3] = (flag & 0x08) == 0x08 ? colB1 : colA1;
 
-  			off -= rowDec;
+  			off -= rdec;
 
 	  		rgb[off]   = (flag & 0x10) == 0x10 ? colB0 : colA0;
   			rgb[off+1] = (flag & 0x20) == 0x20 ? colB0 : colA0;
@@ -85,7 +81,7 @@ public class Msvc
 		}
 
 
-		// Builds an array of int [] rgb of bmhd_w by bmhd_h of the decoded (asuumed 16-bit) image
+		// Builds an array of int [] rgb of bmhd_w by bmhd_h of the decoded (assumed 16-bit) image
 
 		public void decode_msvc(byte[] from, int[] to, int width, int height)
 		{
@@ -125,9 +121,6 @@ public class Msvc
 
 				u_b0 = b0;
 				u_b1 = b1;
-
-				if (u_b0 < 0) u_b0 += 256;
-				if (u_b1 < 0) u_b1 += 256;
 
     			cp += 2;
 

@@ -25,12 +25,7 @@ public class Qoi
     /// </summary>
     private int swp(byte w, byte x, byte y, byte z)
     {
-        int a = w;
-        int b = x;
-        int c = y;
-        int d = z;
-
-        return a + (b << 8) + (c << 16) + (d << 24);
+        return w + (x << 8) + (y << 16) + (z << 24);
     }
 
     private void cache_add(byte r, byte g, byte b, byte a)
@@ -53,10 +48,10 @@ public class Qoi
                 byte[] tmp = File.ReadAllBytes(fn);
                 int width = swp(tmp[7], tmp[6], tmp[5], tmp[4]);
                 int height = swp(tmp[11], tmp[10], tmp[9], tmp[8]);
-                int bit_depth = tmp[12];
+                int channels = tmp[12];
                 Console.WriteLine("--> File Size {0}", tmp.Length);
                 Console.WriteLine("--> Dimensions  : {0} x {1}", width, height);
-                Console.WriteLine("--> Depth  : {0} bit", bit_depth * 8);
+                Console.WriteLine("--> Depth  : {0} bit", channels * 8);
                 string header;
                 // The first four bytes must spell "qoif". Shorter files throw when the header is
                 // read; the exception is caught and load returns false.
@@ -88,7 +83,7 @@ public class Qoi
                 bmhd_w = width;
                 bmhd_h = height;
                 // Byte 12 holds the channel count, so 3 gives 24 and 4 gives 32.
-                bmhd_d = bit_depth * 8;
+                bmhd_d = channels * 8;
                 rgb = new int[bmhd_w * bmhd_h];
                 my_rgba[] raw = new my_rgba[width * height];
                 // Every image starts with an empty colour cache.
@@ -205,7 +200,7 @@ public class Qoi
                     {
                         // Runs skip the cache because their colour was already added when it was
                         // first decoded.
-                        cache_add((byte)p.r, (byte)p.g, (byte)p.b, (byte)p.a);
+                        cache_add(p.r, p.g, p.b, p.a);
                         raw[qpos].r = p.r;
                         raw[qpos].g = p.g;
                         raw[qpos].b = p.b;
