@@ -14,7 +14,7 @@ namespace VIEW
     {
         public Form LogWindow;                              // создаю изображение лога
         public PictureBox LogPict;                          // пикчбокс для лога
-        public Bitmap ImageII;                              // только битмап сработал
+        public Bitmap LogImage;                             // только битмап сработал
 
         private string[] names;             // массив с именами файлов
         private StreamWriter sw;
@@ -36,25 +36,25 @@ namespace VIEW
             LogPict.Height = LogWindow.Height;
             LogWindow.Controls.Add(LogPict);                            // добавляю пикбокс
             // The window opens black until the first tick shows an image.
-            SI("tmp/black.bmp");
+            SetImage("tmp/black.bmp");
 
         }
         // загрузка изображения
-        private void SI(string pathImage)   // SI - SetImage
+        private void SetImage(string pathImage)
         {
             // Each call makes a new Bitmap from a file path; the path must exist, or Bitmap
             // throws. The one shown before is released once the new one replaces it.
-            Bitmap shown = ImageII;
-            ImageII = new Bitmap(pathImage);                            // выставляю картнику для битмапа                                     
+            Bitmap shown = LogImage;
+            LogImage = new Bitmap(pathImage);                           // выставляю картнику для битмапа                                     
             LogPict.SizeMode = PictureBoxSizeMode.StretchImage;         // картинка изменяется по размеру форма
-            LogPict.Image = ImageII;                                    // вывожу картинку на пикбокс
+            LogPict.Image = LogImage;                                   // вывожу картинку на пикбокс
             if (shown != null) shown.Dispose();                         // освобождаю прежнюю картинку и её файл
             LogWindow.Refresh();                                        // обновить
             Application.DoEvents();                                     // дать окну отрисоваться
         }
         // конец создания окна
         double timeshow = 0, timewait = 0;
-        int ifg = 0, secifg = 1, constvert = 0; // ifg - колчество изображений в папке, secifg - переменная по которой будет происходить последовательное добавление изображене
+        int imageCount = 0, imageIndex = 1, shownCount = 0; // imageCount - колчество изображений в папке, imageIndex - переменная по которой будет происходить последовательное добавление изображене
 
      
         public Form1()                      // first создался
@@ -81,7 +81,7 @@ namespace VIEW
                 lCount.Text = lFiles.Items.Count.ToString();  // узнаем итоговое количество
             }
             // names stays null if the selection was not confirmed, and then the count is 0.
-            ifg = names == null ? 0 : names.Count();      // определяем количество имен
+            imageCount = names == null ? 0 : names.Count();  // определяем количество имен
         }
 
            
@@ -106,7 +106,7 @@ namespace VIEW
             if (flag== false)
             {
                 // Resetting to 0 starts the next run from the first shuffled image.
-                secifg = 0;
+                imageIndex = 0;
                 CreateLog();
                 LogWindow.Show();
                 // создание таймере
@@ -118,9 +118,9 @@ namespace VIEW
             if (flag) return;
             // The order is written to tmp/<name>.txt, and an existing file with that name is
             // overwritten.
-            string outputFile = Convert.ToString(tBname.Text);          //создаю уникальное название для файла с позиция - файлами картинкок
+            string outputFile = tBname.Text;                            //создаю уникальное название для файла с позиция - файлами картинкок
             sw = new StreamWriter("tmp/" + outputFile + ".txt");       // открываем файл на запись
-            constvert = 0;                                              // константный счетчик обнуляем
+            shownCount = 0;                                             // константный счетчик обнуляем
             // The seed is only the current millisecond, 0 to 999, so at most 1000 different orders
             // are possible.
             Random random = new Random(DateTime.Now.Millisecond);
@@ -134,21 +134,21 @@ namespace VIEW
         // обработка того, что происходит после того, как прошло определенное количество тиков
         private void timerName_Tick(object sender, EventArgs e)
         {
-            // secifg indexes the shuffled names; once it reaches ifg, one more tick closes the
-            // window and the file.
-            if (secifg < ifg)
+            // imageIndex indexes the shuffled names; once it reaches imageCount, one more tick
+            // closes the window and the file.
+            if (imageIndex < imageCount)
             {
-                constvert++;    // увеличиваем константный счетчик
-                // constvert counts shown images from 1, so each log line reads like "1 :
+                shownCount++;   // увеличиваем константный счетчик
+                // shownCount counts shown images from 1, so each log line reads like "1 :
                 // C:\pics\a.jpg".
-                SI(names[secifg]);                                  // вывель в это кол-во секунд картинку 1
-                sw.WriteLine(Convert.ToString(constvert) + " : " + names[secifg]);
+                SetImage(names[imageIndex]);                        // вывель в это кол-во секунд картинку 1
+                sw.WriteLine(Convert.ToString(shownCount) + " : " + names[imageIndex]);
                 // Sleep blocks the UI thread, so the picture stays on screen for the whole
                 // interval; for example, timeshow 2 gives 2000 ms.
                 Thread.Sleep(Convert.ToInt32(timeshow*1000));       // вывели в течении этого времени
                 // The black frame between images comes from this file, relative to the working
                 // directory, just like the one loaded in CreateLog.
-                SI("tmp/black.bmp");                               // вывели черную картинку
+                SetImage("tmp/black.bmp");                         // вывели черную картинку
                 LogWindow.Refresh();                                // обновили окно
                 Thread.Sleep(Convert.ToInt32(timewait*1000));       // подождали некоторое время
             }
@@ -163,7 +163,7 @@ namespace VIEW
                 sw.Close();                                         // закрываем позиционный файл
             }            // конец ветки else
             // конец всего
-            secifg++;                                         // переход к следующей позиции
+            imageIndex++;                                     // переход к следующей позиции
 
         }
     }
