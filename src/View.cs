@@ -613,8 +613,8 @@ public class View:Form
 				info_w = c.bmhd_w;
 				info_h = c.bmhd_h;
 				info_d = c.bmhd_d;
-				info_type = "Cybiko PIC";
-				info_comp = "Uncompressed 2bpp";
+				info_type = Cypic.bmhd_type;
+				info_comp = Cypic.bmhd_comp;
 				info_frames = 0;
 				info_fps = 0;
 				info_time = timer.ElapsedMilliseconds;
@@ -652,7 +652,7 @@ public class View:Form
 				info_w = q.bmhd_w;
 				info_h = q.bmhd_h;
 				info_d = q.bmhd_d;
-				info_type = "Quite Okay Image (QOI)";
+				info_type = Qoi.bmhd_type;
 				info_comp = q.bmhd_comp_txt;
 				info_frames = 0;
 				info_fps = 0;
@@ -689,7 +689,7 @@ public class View:Form
 				info_w = c.bmhd_w;
 				info_h = c.bmhd_h;
 				info_d = c.bmhd_d;
-				info_type = "Cybiko Video Image";
+				info_type = Cvd1.bmhd_type;
 				info_comp = c.bmhd_comp;
 				info_frames = 0;
 				info_fps = 0;
@@ -729,7 +729,7 @@ public class View:Form
 				info_w = i.bmhd_w;
 				info_h = i.bmhd_h;
 				info_d = i.bmhd_d;
-				info_type = "Amiga ILBM";
+				info_type = Iff.bmhd_type;
 				info_comp = i.bmhd_comp_txt;
 				info_frames = 0;
 				info_fps = 0;
@@ -834,7 +834,7 @@ public class View:Form
 				info_w = f.bmhd_w;
 				info_h = f.bmhd_h;
 				info_d = f.bmhd_d;
-				info_type = "FLI/FLC Animation";
+				info_type = Flick.bmhd_type;
 				info_frames = 0;
 				info_fps = 0;
 				
@@ -875,7 +875,7 @@ public class View:Form
 					info_w = a.bmhd_w;
 				info_h = a.bmhd_h;
 				info_d = a.bmhd_d;
-				info_type = "Amiga ILBM Animation";
+				info_type = Anim.bmhd_type;
 				info_comp = a.bmhd_comp_txt;
 				info_frames = 0;
 				info_fps = 0;
