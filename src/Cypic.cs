@@ -73,9 +73,9 @@ public class Cypic {
 				
 				Console.WriteLine ( "Res: " + bmhd_w + " x " + bmhd_h );
 				
-				int totpix = ( bmhd_w * bmhd_h ) / 4;
+				int totbytes = ( bmhd_w * bmhd_h ) / 4;
 				
-				byte[] buf1 = new byte[ totpix ];
+				byte[] buf1 = new byte[ totbytes ];
 				
 				inp.Read ( buf1, 0, buf1.Length );
 				
