@@ -533,7 +533,7 @@ public class Anim
                                 // after BMHD. Before that, one stays empty and the check after the
                                 // chunk loop ends playback.
                                 rgb = new int[bmhd_w * bmhd_h];
-                                frame.Dispose();
+                                bmp.Dispose();
                                 bmp = new Bitmap(bmhd_w, bmhd_h);
                                 rect = new System.Drawing.Rectangle(0, 0, bmp.Width, bmp.Height);
                                 bytes_pic = needed(bmhd_w) * bmhd_h * (planes + mask);

@@ -246,6 +246,7 @@ public class ViewerTests
         // reltime 6 is a tenth of a second.
         Assert.InRange(p.times[2] - p.times[1], 80, 400);
         Assert.Equal("Amiga ILBM Animation", p.v.info_type);
+        Assert.False(p.v.IsDisposed);
 
         // After an odd-sized ANNO, six planes and a mask plane in each row; extra half-bright set
         // by a CAMG after the CMAP makes index 32 half red.
